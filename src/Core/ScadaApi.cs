@@ -35,7 +35,7 @@ public sealed class ScadaApi
 {
     private readonly HttpClient http;
     public string? Token { get; set; }
-    public string BaseUrl { get; set; } = AppSettings.DefaultBaseUrl;
+    public string BaseUrl { get; set; } = AppSettings.DefaultServer;
 
     public ScadaApi()
     {

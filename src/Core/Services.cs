@@ -116,7 +116,7 @@ public static class AppSettings
                 {
                     // Any stored mode other than canli becomes demo.
                     Mode = dto.Mode == "canli" ? "canli" : "demo";
-                    ServerUrl = DefaultServer;
+                    ServerUrl = NormalizeUrl(dto.ServerUrl);
                     Username = dto.Username ?? "";
                     Remember = dto.Remember;
                     // The poll interval is kept between 3 and 60 seconds, e.g. a stored 1 loads as
