@@ -493,7 +493,7 @@ public sealed partial class LoginPage : Page
         {
             // Sends the trimmed username, the password as typed and the remember choice, and gets
             // back a success flag and a message to show on failure.
-            var (ok, msg) = await App.Hub.LoginAsync("https://scada-portal.example/yeni-tasarim/", user.Text.Trim(), pass.Password, remember.IsChecked == true);
+            var (ok, msg) = await App.Hub.LoginAsync(AppSettings.ServerUrl, user.Text.Trim(), pass.Password, remember.IsChecked == true);
             if (ok)
             {
                 // The password box is cleared before leaving the page, so the typed password does

@@ -23,8 +23,6 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using WinRT.Interop;
 using Obdavel.Scada.Core;
-using Obdavel.Scada.ViewModels;
-using Obdavel.Scada.Services;
 
 namespace Obdavel.Scada.Views;
 

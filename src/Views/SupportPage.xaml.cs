@@ -63,7 +63,7 @@ public sealed partial class SupportPage : Page
     {
         base.OnNavigatedTo(e);
 
-        var addBtn = Ui.ActionButton("Yeni destek talebi", "\uE710", primary: true);
+        var addBtn = Ui.ActionButton("Yeni destek talebi", "\uE710", accent: true);
         addBtn.Click += (_, _) => OpenNew();
         var refreshBtn = Ui.ActionButton("Yenile", "\uE72C");
         refreshBtn.Click += async (_, _) => await LoadListAsync();
@@ -407,7 +407,7 @@ public sealed partial class SupportPage : Page
             // Starts checked but is visible only to managers; the send handler also requires
             // canManage, so a non-manager never sends a staff reply.
             var asStaff = new CheckBox { Content = "Yetkili yanıtı olarak gönder", IsChecked = true, Visibility = canManage ? Visibility.Visible : Visibility.Collapsed };
-            var send = Ui.ActionButton("Yanıt gönder", "\uE724", primary: true);
+            var send = Ui.ActionButton("Yanıt gönder", "\uE724", accent: true);
             var status2 = new InfoBar { IsOpen = false, IsClosable = true };
             send.Click += async (_, _) =>
             {

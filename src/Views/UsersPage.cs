@@ -523,7 +523,7 @@ public sealed partial class UsersPage : Page
             var mine = DeviceIds(u);
             var devices = Devices().Where(d => mine.Contains(J.Int(d, "id") ?? 0)).ToList();
             var assign = new StackPanel { Spacing = 6, Margin = new Thickness(0, 10, 0, 0) };
-            assign.Children.Add(Ui.Text("ATANAN İSTASYONLAR", 11, FontWeights.Bold, "#5A6B7D", charSpacing: 60));
+            assign.Children.Add(Ui.Text("ATANAN İSTASYONLAR", 11, FontWeights.Bold, "#5A6B7D", characterSpacing: 60));
             if (devices.Count == 0) assign.Children.Add(Ui.Text("İstasyon atanmamış.", 13, FontWeights.Normal, "#5A6B7D"));
             foreach (var d in devices)
             {
@@ -574,7 +574,7 @@ public sealed partial class UsersPage : Page
             VerticalAlignment = VerticalAlignment.Top, Child = Ui.Icon(glyph, 13, "#0E7490")
         };
         var body = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        body.Children.Add(Ui.Text(Fmt.Upper(label), 10.5, FontWeights.Bold, "#5A6B7D", charSpacing: 50));
+        body.Children.Add(Ui.Text(Fmt.Upper(label), 10.5, FontWeights.Bold, "#5A6B7D", characterSpacing: 50));
         var val = Ui.Text(value, 14, FontWeights.SemiBold, "#0C1929");
         val.TextWrapping = TextWrapping.Wrap;
         val.TextTrimming = TextTrimming.None;
