@@ -280,9 +280,9 @@ public sealed partial class DurumPage : Page
         Summary(snaps);
         // Source + freshness on one line beside the title.
         updated.Text = "Son güncelleme " +
-            (hub.State == HubState.Connected || d.Zaman == ""
+            (hub.State == HubState.Live || d.Zaman == ""
                 ? DateTime.Now.ToString("HH:mm:ss") : d.Zaman) +
-            (d.Demo && hub.State == HubState.Connected ? " · demo" : "");
+            (d.Demo && hub.State == HubState.Live ? " · demo" : "");
     }
 
     /// <summary>

@@ -224,6 +224,20 @@ public sealed partial class ScadaPage : Page
         // palette.
         SetKpiBad(kKlor, m.KlorLow);
         SetKpiBad(kKapi, m.KapiAcik);
+
+        // Alarm strip: one item per alarm, tapping it opens that unit like the schematic does. The
+        // icon blink starts only when the strip appears, so refreshes don't restart it.
+        AlarmItems.Children.Clear();
+        foreach (var a in m.Alarms)
+        {
+            var t = Ui.Text(a.Ad + " — " + a.Text, 13.5, Microsoft.UI.Text.FontWeights.SemiBold, "#B91C1C");
+            t.Tapped += (_, _) => App.MainWin?.OpenDevice(App.Hub.RefFor(a.Slot));
+            AlarmItems.Children.Add(t);
+        }
+        bool alarm = m.Alarms.Count > 0;
+        if (!alarm) alarmBlink.Stop();
+        else if (AlarmStrip.Visibility == Visibility.Collapsed) alarmBlink.Begin();
+        AlarmStrip.Visibility = alarm ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void ShowOverlay(HubState state)

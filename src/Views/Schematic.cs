@@ -13,6 +13,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Text;
 using Windows.Foundation;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Obdavel.Scada.Views
 {
@@ -24,7 +25,7 @@ namespace Obdavel.Scada.Views
     /// and one card-plus-pipe group for each well. Every drawing helper adds to whatever panel cur
     /// points at, so each unit's shapes land in its own tappable group, and cur is set back to Root
     /// afterwards. W is set by Build, so E, ManifoldX and DepotX are only valid after it.
-    /// ApplyWell, Flow.Set and Pause/Resume later work on the stored elements.
+    /// Update (through ApplyWell and Flow.Set) and Pause/Resume later work on the stored elements.
     /// </summary>
     public sealed class Schematic
     {
@@ -70,6 +71,8 @@ namespace Obdavel.Scada.Views
     /// it on each rebuild.
     /// </summary>
     public Microsoft.UI.Xaml.Controls.Canvas Root { get; }   // Group'un ebeveyni — dışarıya da açık
+
+    public Schematic() => Root = new Canvas();
 
     /// <summary>
     /// Keyed by slot so that status updates can find a well's elements. Refilled on every Build.
@@ -491,7 +494,7 @@ namespace Obdavel.Scada.Views
         // Top-row well names come from data by slot. When data is missing or the slot is past the
         // list, "Kuyu n" is used, with n = slot + 1. Example: wells A and B feeding depot X give
         // the subtitle "A · B → X → Şebeke"; with no top wells it is "X → Şebeke".
-        var head = Layout.Ana.Select(a => data != null && a.Slot < data.Kuyular.Count ? data.Kuyular[a.Slot].Ad : "Kuyu " + (a.Slot + 1)).ToList();
+        var head = Layout.Ana.Select(a => data != null && a.Index < data.Kuyular.Count ? data.Kuyular[a.Index].Ad : "Kuyu " + (a.Index + 1)).ToList();
         string sub = string.Join(" · ", head) + (head.Count > 0 ? " → " : "") + da + " → Şebeke";
         SectionHead(16, 26, Fmt.Upper(da) + " HATTI", sub);
 
@@ -530,7 +533,7 @@ namespace Obdavel.Scada.Views
 
     void TopWell(int j)
     {
-        var A = Layout.Ana[j]; int slot = A.Slot, n = slot + 1; double cy = A.Y;
+        var A = Layout.Ana[j]; int slot = A.Index, n = slot + 1; double cy = A.Y;
         string fit = ManifoldFit(j);
         var u = new WellVis { Slot = slot };
         u.G = Group(slot);
@@ -594,8 +597,8 @@ namespace Obdavel.Scada.Views
     void SideWell(int j, SistemData data)
     {
         // Side wells stack a 60-tall card over a row of tank, pump and flowmeter, all positioned
-        // from the layout's A.X and A.Y.
-        var A = Layout.Ayri[j]; int slot = A.Slot, n = slot + 1; double vx = A.X, oy = A.Y;
+        // from the layout's A.CardX and A.CardTop.
+        var A = Layout.Ayri[j]; int slot = A.Index, n = slot + 1; double vx = A.CardX, oy = A.CardTop;
         double sz = Layout.SideCardW;
         var u = new WellVis { Slot = slot };
         u.G = Group(slot);
@@ -832,16 +835,16 @@ namespace Obdavel.Scada.Views
     }
 
     /// <summary>
-    /// Returns the overall energy analysis title only when its level is "bad". No energy data, or
-    /// an offline unit, gives null. Durum uses it too, so an energy problem alone marks the unit as
-    /// fault.
+    /// Returns the worst finding's title (Overall's Sub) only when its tone is "bad". No energy
+    /// data, or an offline unit, gives null. Durum uses it too, so an energy problem alone marks the
+    /// unit as fault.
     /// </summary>
     public static string EnergyIssue(KuyuSlot k)
     {
         var e = k.Energy;
         if (e == null || !k.Online) return null;
         var a = EnergyAnalysis.Overall(e, EnergyAnalysis.Analyze(e));
-        return a.Level == "bad" ? a.Title : null;
+        return a.Tone == "bad" ? a.Sub : null;
     }
     /// <summary>
     /// Checks Ariza first, then emergency stop, then missing mains voltage, then the energy title.
@@ -924,6 +927,105 @@ namespace Obdavel.Scada.Views
         if (st == "fault") { u.Ring.Opacity = 1; u.Blink.Begin(); }
         else if (old == "fault" || old == "")
         { u.Blink.Stop(); u.Ring.Opacity = 0; u.Led.Opacity = 1; }
+    }
+
+    /// <summary>
+    /// Restyles the last Build from a snapshot and returns what ScadaPage shows around it. A slot
+    /// past the well list reads as undefined. Only running wells count as Calisan, and only running
+    /// top-row wells feed AnaDebi and the collector halves on their side of MainY. Depot flags count
+    /// only while the depot is defined and online, as in EventLog.
+    /// </summary>
+    public SchemaSummary Update(SistemData s)
+    {
+        var m = new SchemaSummary { Zaman = s.Zaman };
+        bool up = false, down = false, feed = false;
+        foreach (var u in wells.Values.OrderBy(w => w.Slot))
+        {
+            var k = u.Slot < s.Kuyular.Count ? s.Kuyular[u.Slot] : null;
+            string st = Durum(k), why = st == "fault" ? FaultReason(k) : "";
+            string ad = k?.Ad is { Length: > 0 } a ? a : "Kuyu " + (u.Slot + 1);
+            ApplyWell(u, st);
+            Set(u.Name, Fmt.Upper(ad));
+            Set(u.PillTx, PillText(k, st));
+            Set(u.Sub, st == "fault" ? why : k?.Istasyon ?? "");
+            Set(u.Hz, Fmt.N(k?.Hz, 1)); Set(u.Debi, Fmt.N(k?.Debi, 1)); Set(u.Akim, Fmt.N(k?.Akim, 1));
+            Set(u.Fm, st is "off" or "none" ? "" : Fmt.Unit(k.Debi, 1, "m³/h"));
+            Set(u.Lvl, k?.Seviye is double lv ? "%" + Fmt.N(lv, 0) : "");
+            SetWater(u.Water, k?.Seviye ?? 0);
+            bool run = st == "run";
+            u.Flow.Set(run);
+            if (st != "none") m.Toplam++;
+            if (run) m.Calisan++;
+            if (st is "fault" or "off") m.Alarms.Add(new SchemaAlarm(ad, st == "fault" ? why : "Bağlantı yok", u.Slot));
+            var top = Layout.Ana.FindIndex(x => x.Index == u.Slot);
+            if (run && top >= 0)
+            {
+                m.AnaDebi += k.Debi ?? 0; feed = true;
+                up |= Layout.Ana[top].Y < MainY; down |= Layout.Ana[top].Y > MainY;
+            }
+        }
+        manTop?.Set(up); manBot?.Set(down); manOut?.Set(feed);
+        Set(sumIn, "Σ " + Fmt.N(m.AnaDebi, 1) + " m³/h");
+
+        var d = s.Depo;
+        string da = d.Ad is { Length: > 0 } ? d.Ad : "Ana Depo";
+        bool on = d.Tanimli && d.Online;
+        m.KlorKnown = on && d.KlorBitti != null; m.KlorLow = on && d.KlorBitti == true;
+        m.KapiKnown = on && d.KapiAcik != null; m.KapiAcik = on && d.KapiAcik == true;
+        Set(dep.Name, Fmt.Upper(da));
+        SetWater(dep.Water, d.Seviye ?? 0);
+        Set(dep.Pct, d.Seviye is double dl ? "%" + Fmt.N(dl, 0) : "");
+        // Chip: undefined and offline are grey, chlorine out or door open red, otherwise green.
+        string dst = !d.Tanimli ? "none" : !d.Online ? "off" : m.KlorLow || m.KapiAcik ? "fault" : "run";
+        if (dep.St != dst)
+        {
+            dep.St = dst;
+            bool gray = dst is "off" or "none";
+            var (cb, cs, ct) = dst switch
+            {
+                "run" => ("#DCFCE7", "#86EFAC", "#047857"), "fault" => ("#DC2626", "#DC2626", "#FFFFFF"),
+                _ => ("#F1F5F9", "#CBD5E1", "#64748B"),
+            };
+            dep.ChipBg.Fill = Ui.B(cb); dep.ChipBg.Stroke = Ui.B(cs); dep.ChipTx.Foreground = Ui.B(ct);
+            dep.TankImg.Source = Ui.Img(gray ? "tank-gri.png" : "tank.png");
+            dep.TankImg.Opacity = gray ? 0.55 : 1;
+        }
+        Set(dep.ChipTx, dst switch
+        {
+            "none" => "TANIMSIZ", "off" => "ÇEVRİMDIŞI", "fault" => m.KlorLow ? "KLOR BİTTİ" : "KAPI AÇIK", _ => "NORMAL",
+        });
+        // Door: an open door turns the box red, swings the leaf open and starts the blink.
+        string door = !m.KapiKnown ? "unknown" : m.KapiAcik ? "open" : "closed";
+        if (dep.Door != door)
+        {
+            dep.Door = door;
+            bool open = door == "open";
+            var (bg, bd, fg) = door switch
+            {
+                "open" => ("#FEE2E2", "#EF4444", "#DC2626"), "closed" => ("#FFFFFF", "#D6E4EF", "#047857"),
+                _ => ("#FFFFFF", "#D6E4EF", "#94A3B8"),
+            };
+            dep.DoorBg.Fill = Ui.B(bg); dep.DoorBg.Stroke = Ui.B(bd); dep.DoorV.Foreground = Ui.B(fg);
+            dep.DoorV.Text = open ? "AÇIK" : door == "closed" ? "KAPALI" : "—";
+            dep.DoorLeaf.Fill = Ui.B(open ? "#DC2626" : "#64748B");
+            ((ScaleTransform)dep.DoorLeaf.RenderTransform).ScaleX = open ? 0.3 : 1;
+            if (open) dep.DoorBlink.Begin(); else dep.DoorBlink.Stop();
+        }
+        chemWater.W.Fill = m.KlorLow ? chemLowBrush : chemBrush;
+        SetWater(chemWater, m.KlorKnown ? 70 : 0);
+        Set(dKlor, !m.KlorKnown ? "" : m.KlorLow ? "BİTTİ" : "VAR");
+        if (m.KlorLow) m.Alarms.Add(new SchemaAlarm(da, "Klor bitti", -1));
+        if (m.KapiAcik) m.Alarms.Add(new SchemaAlarm(da, "Kapı açık", -1));
+
+        // Outlet: water leaves while the last period carried any; chlorine doses into it then.
+        bool outOn = on && d.CikisLitre > 0;
+        outFlow.Set(outOn);
+        spray.Opacity = outOn ? 1 : 0.45;
+        chemFlow.Set(outOn && m.KlorKnown && !m.KlorLow);
+        Set(dFm, Fmt.Unit(d.CikisDebi, 1, "m³/h"));
+        m.OutText = Fmt.Litre(d.CikisLitre);
+        m.OutSub = "son periyot" + (d.CikisDebi is double cd ? " · " + Fmt.N(cd, 1) + " m³/h" : "");
+        return m;
     }
 
     // ——————————— Görsel kayıtları ———————————
