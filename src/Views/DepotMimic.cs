@@ -80,6 +80,11 @@ public sealed class DepotMimic
     private Border klorChip, kapiChip, tasmaChip;
     private TextBlock klorChipText;
     private (Border card, TextBlock v, TextBlock unit, TextBlock source) bIn, bOut, bTot;
+    /// <summary>
+    /// State the scene last showed; Update sets only what differs from it, and Build clears it so
+    /// a new scene is filled in full.
+    /// </summary>
+    private DepotMimicState? last;
 
     public Canvas Root { get; }
 
@@ -317,7 +322,7 @@ public sealed class DepotMimic
         // Storyboards are stopped and the flags cleared before the old elements are dropped; if
         // the flags stayed true, a later SetFlow(true) would return early and the new flow lines
         // would never appear or animate.
-        animSb?.Stop(); inSb?.Stop(); outSb?.Stop(); dozSb?.Stop(); inOn = outOn = dozOn = streamOn = false;
+        animSb?.Stop(); inSb?.Stop(); outSb?.Stop(); dozSb?.Stop(); inOn = outOn = dozOn = streamOn = false; last = null;
         // Every earlier element, including the old clipped canvas, is removed, so all element
         // fields are reassigned below.
         Root.Children.Clear();
@@ -575,6 +580,87 @@ public sealed class DepotMimic
         bIn.source.Visibility = Visibility.Visible;
         bOut = Badge(debi.X1 + debi.W / 2, 366, 160, "ÇIKIŞ · SON PERİYOT");
         bTot = Badge(seb.X1 + seb.W / 2, 366, 160, "TOPLAM ÇIKAN SU");
+    }
+
+    /// <summary>Fills the scene Build laid out with <paramref name="s"/>, setting only what changed
+    /// since the last call; before Build there is nothing to fill.</summary>
+    public void Update(DepotMimicState s)
+    {
+        if (waterBody == null || s == last) return;
+        var o = last; last = s;
+        bool gray = !s.Online, all = o == null;
+        // Water flows in while the wells deliver, out while the valve is not known to be shut and
+        // the meter counts, and chlorine while the dosing pump runs; an offline depot shows none.
+        bool inNow = s.Online && s.InflowM3h > 0;
+        bool outNow = s.Online && s.VanaOpen != false && (s.OutFlowM3h > 0 || s.OutPeriodL > 0);
+        bool look = all || o!.Online != s.Online || inOn != inNow || outOn != outNow;
+        if (all || o!.LevelPct != s.LevelPct || o.Online != s.Online)
+        {
+            // The body runs from the surface's front rim down past the window, which clips it; an
+            // unknown level shows an empty window and a dash, offline turns the water grey.
+            bool known = s.LevelPct is not null;
+            double y = LevelY(s.LevelPct ?? 0), rx = 137, ry = 20;
+            waterBody.Data = Geo(new Point(Cx - rx, y), true,
+                Arc(Cx + rx, y, rx, ry, SweepDirection.Counterclockwise), Ln(Cx + rx, H), Ln(Cx - rx, H));
+            waterBody.Fill = gray ? grayWater : waterBrush;
+            surface.Fill = gray ? graySurface : surfaceBrush;
+            Canvas.SetLeft(surface, Cx - rx); Canvas.SetTop(surface, y - ry);
+            Canvas.SetLeft(shimmer, Cx - 45); Canvas.SetTop(shimmer, y - 5);
+            waterBody.Visibility = surface.Visibility = known ? Visibility.Visible : Visibility.Collapsed;
+            shimmer.Visibility = known && !gray ? Visibility.Visible : Visibility.Collapsed;
+            // The inflow stream falls from the window top on the inlet side onto the surface.
+            stream.Data = Geo(new Point(WinX + 18, WinTop), false, Ln(WinX + 18, y));
+            pct.Text = pctShadow.Text = known ? "%" + Fmt.N(s.LevelPct, 0) : "—";
+            Canvas.SetTop(pointer, y);
+            pointer.Fill = Ui.B(gray || !known ? "#94A3B8" : "#0891B2");
+        }
+        if (look || o!.InflowM3h != s.InflowM3h || o.InflowFrom != s.InflowFrom)
+        {
+            SetBadge(bIn, (Fmt.N(s.InflowM3h, 1), "m³/h"), gray, inNow);
+            bIn.source.Text = s.InflowFrom;
+        }
+        if (look || o!.OutFlowM3h != s.OutFlowM3h || o.OutPeriodL != s.OutPeriodL)
+        {
+            // The meter badge shows the outflow rate when there is one, else the last period's
+            // volume.
+            Caption(bOut, s.OutFlowM3h is null ? "ÇIKIŞ · SON PERİYOT" : "ÇIKIŞ DEBİSİ");
+            SetBadge(bOut, s.OutFlowM3h is double f ? (Fmt.N(f, 1), "m³/h") : WellMimic.Volume(s.OutPeriodL), gray, outNow);
+        }
+        if (look || o!.OutTotalM3 != s.OutTotalM3 || o.OutTotalL != s.OutTotalL)
+            SetBadge(bTot, WellMimic.Volume(s.OutTotalM3 * 1000 ?? s.OutTotalL), gray, outNow);
+        SetFlow(ref inOn, inNow, inSb, inHalo, inCore);
+        SetFlow(ref outOn, outNow, outSb, outHalo, outCore);
+        SetFlow(ref dozOn, s.Online && s.DozajRunning, dozSb, dozLine);
+        if (streamOn != inNow) { streamOn = inNow; stream.Opacity = inNow ? 0.9 : 0; }
+        if (all || o!.KlorBitti != s.KlorBitti || o.Online != s.Online)
+        {
+            // Liquid stands in the tank while there is chlorine; none when it ran out or is
+            // unknown.
+            klorChipText.Text = s.KlorBitti switch { true => "KLOR BİTTİ", false => "KLOR VAR", _ => "KLOR —" };
+            klorChip.Background = Ui.B(gray || s.KlorBitti is null ? "#94A3B8" : s.KlorBitti == true ? "#DC2626" : "#059669");
+            klorLiquid.Height = s.KlorBitti == false ? 62 : 0;
+            Canvas.SetTop(klorLiquid, 286 - klorLiquid.Height);
+            klorLiquid.Opacity = gray ? 0.4 : 0.92;
+        }
+        if (all || o!.KapiAcik != s.KapiAcik || o.TasmaAlarm != s.TasmaAlarm || o.Online != s.Online)
+        {
+            // An offline depot's alarms are stale, so their chips hide; an open door is outlined
+            // red.
+            bool kapi = s.Online && s.KapiAcik == true;
+            kapiChip.Visibility = kapi ? Visibility.Visible : Visibility.Collapsed;
+            door.Stroke = Ui.B(kapi ? "#DC2626" : "#3E4A55"); door.StrokeThickness = kapi ? 2.4 : 1.4;
+            tasmaChip.Visibility = s.Online && s.TasmaAlarm ? Visibility.Visible : Visibility.Collapsed;
+        }
+    }
+
+    /// <summary>Sets a badge's value and unit (a dash hides the unit); grey wins over the active
+    /// look of a running flow.</summary>
+    private static void SetBadge((Border card, TextBlock v, TextBlock unit, TextBlock source) b, (string val, string unit) t, bool gray, bool active)
+    {
+        b.v.Text = t.val; b.unit.Text = t.val == "—" ? "" : t.unit;
+        b.v.Foreground = Ui.B(gray ? "#94A3B8" : active ? "#0E7490" : "#0C1929");
+        b.card.BorderBrush = Ui.B(active ? "#7DD3FC" : "#D6E4EF");
+        b.card.Background = Ui.B(active ? "#F2F0F9FF" : "#F2FFFFFF");
     }
 
     /// <summary>

@@ -262,7 +262,7 @@ namespace Obdavel.Scada.Views
             {
                 // Items fill left to right, then wrap: item i goes to column i % n and row i / n,
                 // so with n = 4 item 5 lands at column 1, row 1.
-                Grid.SetColumn(items[i], i % n); Grid.SetRow(items[i], i / n); g.Children.Add(items[i]);
+                Grid.SetColumn((FrameworkElement)items[i], i % n); Grid.SetRow((FrameworkElement)items[i], i / n); g.Children.Add(items[i]);
             }
             return g;
         }
@@ -574,7 +574,7 @@ namespace Obdavel.Scada.Views
             // The link to the energy page appears only when the snapshot has energy data.
             if (hasEnergy)
             {
-                var linkBtn = Ui.ActionButton("Enerji analizini aç", "\uE945", filled: false);
+                var linkBtn = Ui.ActionButton("Enerji analizini aç", "\uE945", accent: false);
                 linkBtn.HorizontalAlignment = HorizontalAlignment.Right;
                 linkBtn.Click += (_, _) => App.MainWin?.Go("enerji", r with { Bolum = "enerji" });
                 topRow.Children.Add(linkBtn);
@@ -958,6 +958,54 @@ namespace Obdavel.Scada.Views
                 tb.Text = val;
                 tb.Foreground = Ui.B(gray ? "#94A3B8" : "#0C1929");
             }
+        }
+
+        void RenderDepo(CanliData l)
+        {
+            var S = snap!;
+            // Demo snapshots count as online regardless of the live depot flag.
+            bool online = S.IsDemo || l.DepotOnline, gray = !online;
+            // "Normal" and an empty value (not reported) are the only readings that are no alarm.
+            bool tasma = l.Tasma is not ("" or "Normal");
+            string name = S.Device.Name is { Length: > 0 } n ? n : "Ana Depo";
+            if (name != depotMimicKey) { depotMimicKey = name; depotMimic.Build(name); }
+            // Inflow comes from the system data: the running, online wells that feed the main
+            // depot. Without system data it is unknown.
+            var feeders = App.Hub.Sistem?.Kuyular.Where(k => k.AnaDepo && k.Online && k.Calisiyor).ToList();
+            double? inflow = feeders?.Sum(k => k.Debi ?? 0);
+            string from = feeders == null ? "—" : feeders.Count == 0 ? "Çalışan kuyu yok" : string.Join(" + ", feeders.Select(k => k.Ad));
+            double? level = l.TankKnown ? l.Tank : null;
+            double? outP = l.DepotOutKnown ? l.DepotOutPeriod : null, outT = l.DepotOutKnown ? l.DepotOutTotal : null;
+            depotMimic.Update(new DepotMimicState(online, level, inflow ?? 0, from, l.VanaOpen, outP, outT,
+                l.KlorBitti, S.Ctl.DozajRunning == true, l.DepotKapiAcik, tasma, l.DepotFlow, l.DepotTotalM3));
+
+            // Tone in priority order: offline, overflow or chlorine out, open door, then normal.
+            string dTone, dIcon, dHead, dDetail;
+            if (!online) { dTone = "off"; dIcon = "\uE701"; dHead = "ÇEVRİMDIŞI"; dDetail = "Cihazdan veri gelmiyor — aşağıdaki değerler son alınan veridir."; }
+            else if (tasma) { dTone = "fault"; dIcon = "\uE7BA"; dHead = "TAŞMA"; dDetail = "Taşma sensörü: " + l.Tasma; }
+            else if (l.KlorBitti == true) { dTone = "fault"; dIcon = "\uE7BA"; dHead = "KLOR BİTTİ"; dDetail = "Klor tankı boş — dozaj yapılamıyor."; }
+            else if (l.DepotKapiAcik == true) { dTone = "manual"; dIcon = "\uE72E"; dHead = "KAPI AÇIK"; dDetail = "Depo kapısı açık."; }
+            else { dTone = "run"; dIcon = "\uE73E"; dHead = "NORMAL"; dDetail = "Çıkış vanası " + (l.VanaOpen ? "açık" : "kapalı"); }
+            // The last-data cell follows the well screen: the first "DP" unit's relative time, else
+            // its absolute label, else the live Dp1Label; demo shows a fixed text.
+            var unit = l.Units.FirstOrDefault(u => u.Tip.StartsWith("DP", StringComparison.OrdinalIgnoreCase));
+            string lastLabel = unit == null ? l.Dp1Label : unit.LastRel != "" ? unit.LastRel : unit.LastLabel;
+            string klor = l.KlorBitti is null ? "" : l.KlorBitti == true ? "Bitti" : "Var";
+            SetBanner(dTone, dIcon, dHead, dDetail, l.TankKnown ? l.TankLabel : "", klor, S.IsDemo ? "Demo · canlı" : lastLabel);
+
+            SetBig(dIn, inflow, 1, "m³/h", gray);
+            SetBig(dOut, outP, 0, "L", gray);
+            // The network meter's m³ total is preferred; the flowmeter's litres are the fallback.
+            SetBig(dTot, l.DepotTotalM3 ?? outT / 1000, 0, "m³", gray);
+            // "12,6 V" is split into the value and its unit; any other label is shown as it is.
+            string aku = l.DepotAkuLabel; bool volt = aku.EndsWith(" V");
+            SetBigText(dAku, aku == "" ? "—" : volt ? aku[..^2] : aku, volt ? "V" : "", gray);
+
+            // Unknown or offline gives the grayed tone; the text still reports the last known state.
+            SetSensor(sTasma, l.Tasma == "" || gray ? "off" : tasma ? "bad" : "ok", l.Tasma != "" ? l.Tasma : "Bilinmiyor");
+            SetSensor(sKlorD, klor == "" || gray ? "off" : l.KlorBitti == true ? "bad" : "ok", klor != "" ? klor : "Bilinmiyor");
+            SetSensor(sKapiD, !l.DepotKapiAcik.HasValue || gray ? "off"
+                : l.DepotKapiAcik.Value ? "bad" : "ok", l.DepotKapiAcik.HasValue ? (l.DepotKapiAcik.Value ? "Açık" : "Kapalı") : "Bilinmiyor");
         }
 
         /// <summary>Durum satırı metni: hikâye başlığı ve detayı (tekrarsız);

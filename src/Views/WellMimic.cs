@@ -47,6 +47,11 @@ public sealed class WellMimic
     /// </summary>
     private (Border b, TextBlock val, TextBlock un) bHz, bDebi, bTot;
     private bool destHasDevice;
+    /// <summary>
+    /// State the scene last showed; Update sets only what differs from it, and Build clears it so
+    /// a new scene is filled in full.
+    /// </summary>
+    private WellMimicState? last;
 
     private const double NozY = 0.574, NozL = 0.11, NozR = 0.891;
     private const double Gx1 = 0.25, Gx2 = 0.75, Gy1 = 0.245, Gy2 = 0.775;
@@ -191,7 +196,7 @@ public sealed class WellMimic
     {
         // Stops any earlier animation and clears Root, so calling Build again replaces the scene
         // instead of stacking a second one.
-        flowSb?.Stop(); flowOn = false;
+        flowSb?.Stop(); flowOn = false; last = null;
         Root.Children.Clear();
         destHasDevice = hasDestDevice;
 
@@ -298,6 +303,65 @@ public sealed class WellMimic
         b.val.Foreground = Ui.B(gray ? "#94A3B8" : active ? "#0E7490" : "#0C1929");
         b.b.BorderBrush = Ui.B(active ? "#7DD3FC" : "#D6E4EF");
         b.b.Background = Ui.B(active ? "#F2F0F9FF" : "#F2FFFFFF");
+    }
+
+    /// <summary>Fills the scene Build laid out with <paramref name="s"/>, setting only what changed
+    /// since the last call; before Build there is nothing to fill.</summary>
+    public void Update(WellMimicState s)
+    {
+        if (well == null || dest == null || s == last) return;
+        var o = last; last = s;
+        // Offline wins over fault, and a fault stops the flow even if the run flag is still set.
+        bool gray = !s.Online, fault = s.Online && s.Fault, run = s.Online && s.Running && !fault;
+        bool look = o == null || o.Online != s.Online || o.Running != s.Running || o.Fault != s.Fault;
+        if (o == null || o.Online != s.Online)
+        {
+            // Offline: grey images and grey water, the last level stays readable.
+            pumpImg!.Source = Ui.Img(gray ? "pompa-gri.png" : "pompa.png");
+            fmImg!.Source = Ui.Img(gray ? "debimetre-gri.png" : "debimetre.png");
+            tankImg!.Source = Ui.Img(gray ? "tank-gri.png" : "tank.png");
+            pumpImg.Opacity = fmImg.Opacity = gray ? 0.5 : 1;
+            tankImg.Opacity = gray ? 0.55 : 1;
+            well.Fill.Fill = gray ? grayWater : waterBrush;
+        }
+        if (o == null || o.WellPct != s.WellPct)
+        {
+            // An unknown level shows an empty glass and a grey dash.
+            SetWater(well, s.WellPct ?? 0);
+            lvl!.Text = s.WellPct is double w ? "%" + Fmt.N(w, 0) : "—";
+            lvl.Foreground = Ui.B(s.WellPct is null ? "#94A3B8" : "#FFFFFF");
+        }
+        if (o == null || o.DestPct != s.DestPct || o.DestHasDevice != s.DestHasDevice)
+        {
+            // A destination without a device is drawn as the grey tank, empty.
+            destImg!.Source = Ui.Img(s.DestHasDevice ? "tank.png" : "tank-gri.png");
+            destImg.Opacity = s.DestHasDevice ? 1 : 0.55;
+            double? d = s.DestHasDevice ? s.DestPct : null;
+            SetWater(dest, d ?? 0);
+            destLvl!.Text = d is double v ? "%" + Fmt.N(v, 0) : "—";
+            destLvl.Foreground = Ui.B(d is null ? "#94A3B8" : "#FFFFFF");
+        }
+        if (look)
+        {
+            if (run != flowOn)
+            {
+                flowOn = run;
+                halo!.Opacity = core!.Opacity = run ? 1 : 0;
+                if (run) flowSb!.Begin(); else flowSb!.Stop();
+            }
+            // The glow around the pump: cyan while running, red on a fault, hidden otherwise.
+            var stops = ((RadialGradientBrush)glow!.Fill).GradientStops;
+            stops[0].Color = Ui.C(fault ? "#8CEF4444" : "#7322D3EE");
+            stops[1].Color = Ui.C(fault ? "#00EF4444" : "#0022D3EE");
+            glow.Opacity = fault ? 1 : run ? 0.85 : 0;
+        }
+        if (look || o!.Hz != s.Hz) SetBadge(bHz, s.Hz, 1, "Hz", gray, run);
+        if (look || o!.Debi != s.Debi) SetBadge(bDebi, s.Debi, 1, "m³/h", gray, run);
+        if (look || o!.TotalL != s.TotalL)
+        {
+            SetBadge(bTot, s.TotalL, 0, "", gray, run);
+            (bTot.val.Text, bTot.un.Text) = Volume(s.TotalL);
+        }
     }
 
     /// <summary>Daily/total water: L below 1000, m³ above (one decimal; whole ≥100k).</summary>
