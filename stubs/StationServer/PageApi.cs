@@ -8,6 +8,7 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Http.Features;
 
 namespace Obdavel.Scada.Stubs.Station;
 
@@ -20,6 +21,13 @@ internal static class PageApi
         app.Map(st, "kullanicilar.php", Users);
         app.Map(st, "avatar.php", Avatar);
         app.Map(st, "support.php", Support);
+        // A ticket carries up to 5 files of 8 MB as base64 (about 56 MB), above Kestrel's 30 MB default.
+        app.Use((ctx, next) =>
+        {
+            if (ctx.Request.Path.StartsWithSegments("/api/mobile/support.php") && ctx.Features.Get<IHttpMaxRequestBodySizeFeature>() is { IsReadOnly: false } f)
+                f.MaxRequestBodySize = 64 << 20;
+            return next(ctx);
+        });
         app.Map(st, "cihaz-ekle.php", DeviceAdd);
         app.Map(st, "events-clear.php", c =>
         {
