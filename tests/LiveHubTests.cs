@@ -87,6 +87,32 @@ public sealed class LiveHubTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task RefForMapsWellsAndTheDepotToTheirDevices()
+    {
+        await Login();
+        var depo = hub.RefFor(-1);
+        Assert.True(depo.IsDepot);
+        Assert.Equal(hub.Sistem!.Depo.DeviceId, depo.DeviceId);
+        Assert.Equal("depo", depo.Bolum);
+        var past = hub.RefFor(hub.Sistem.Kuyular.Count);
+        Assert.True(past.DemoSlot);
+        Assert.Null(past.DeviceId);
+    }
+
+    [Fact]
+    public async Task ApiErrorsCarryTheServersTextAndStatus()
+    {
+        await Login();
+        var refused = await Assert.ThrowsAsync<ApiException>(() => hub.SendControlAsync(hub.RefFor(-1), "well_mode", "set_manuel"));
+        Assert.Equal(400, refused.Status);
+        Assert.Equal("Bu cihaz için geçersiz komut.", refused.Message);
+        var missing = await Assert.ThrowsAsync<ApiException>(() => hub.Api.GetAsync("api/mobile/yok.php"));
+        Assert.Equal("Sunucu hatası (404).", missing.Message);
+        var file = await Assert.ThrowsAsync<ApiException>(() => hub.Api.GetBytesAsync("api/mobile/avatar.php?id=1"));
+        Assert.Equal(404, file.Status);
+    }
+
+    [Fact]
     public async Task StaleTokenAtStartLogsOut()
     {
         AppSettings.Token = "eski-oturum";
