@@ -658,9 +658,7 @@ public sealed class DepotMimic
     private static void SetBadge((Border card, TextBlock v, TextBlock unit, TextBlock source) b, (string val, string unit) t, bool gray, bool active)
     {
         b.v.Text = t.val; b.unit.Text = t.val == "—" ? "" : t.unit;
-        b.v.Foreground = Ui.B(gray ? "#94A3B8" : active ? "#0E7490" : "#0C1929");
-        b.card.BorderBrush = Ui.B(active ? "#7DD3FC" : "#D6E4EF");
-        b.card.Background = Ui.B(active ? "#F2F0F9FF" : "#F2FFFFFF");
+        WellMimic.BadgeLook(b.card, b.v, gray, active);
     }
 
     /// <summary>

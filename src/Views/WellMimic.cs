@@ -298,11 +298,18 @@ public sealed class WellMimic
         // the unit.
         b.val.Text = v is double d ? d.ToString($"N{dec}", Fmt.TR) : "—";
         b.un.Text = v is null ? "" : unit;
-        // Gray takes priority over active for the value colour. Active alone also changes the
-        // border and background.
-        b.val.Foreground = Ui.B(gray ? "#94A3B8" : active ? "#0E7490" : "#0C1929");
-        b.b.BorderBrush = Ui.B(active ? "#7DD3FC" : "#D6E4EF");
-        b.b.Background = Ui.B(active ? "#F2F0F9FF" : "#F2FFFFFF");
+        BadgeLook(b.b, b.val, gray, active);
+    }
+
+    /// <summary>
+    /// Badge colours, shared with DepotMimic. Gray takes priority over active for the value colour.
+    /// Active alone also changes the border and background.
+    /// </summary>
+    internal static void BadgeLook(Border card, TextBlock val, bool gray, bool active)
+    {
+        val.Foreground = Ui.B(gray ? "#94A3B8" : active ? "#0E7490" : "#0C1929");
+        card.BorderBrush = Ui.B(active ? "#7DD3FC" : "#D6E4EF");
+        card.Background = Ui.B(active ? "#F2F0F9FF" : "#F2FFFFFF");
     }
 
     /// <summary>Fills the scene Build laid out with <paramref name="s"/>, setting only what changed

@@ -370,7 +370,7 @@ internal sealed class StationState
             ["hzAvg"] = Math.Round(hz.Average(), 2), ["pfTot"] = Math.Round(cos, 3), ["kw"] = Math.Round(p.Sum(), 2),
             ["unbV"] = Unb(v), ["unbI"] = w.Running ? Unb(i) : 0, ["running"] = w.Running,
         };
-        return new JsonObject { ["at"] = now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), ["ageSec"] = 4, ["meter"] = meter };
+        return new JsonObject { ["at"] = Iso(now), ["ageSec"] = 4, ["meter"] = meter };
     }
 
     // ------------------------------------------------------------ texts
