@@ -18,7 +18,14 @@ public sealed class DispatcherQueueTimer
     private System.Threading.Timer? timer;
     private readonly object gate = new();
 
-    public TimeSpan Interval { get; set; } = TimeSpan.FromSeconds(1);
+    private TimeSpan interval = TimeSpan.FromSeconds(1);
+
+    // Like the real timer: a new Interval set while it runs takes effect at once.
+    public TimeSpan Interval
+    {
+        get => interval;
+        set { interval = value; timer?.Change(value, value); }
+    }
 
     public event Action<DispatcherQueueTimer, object>? Tick;
 
