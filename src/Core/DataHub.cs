@@ -130,9 +130,13 @@ public sealed class DataHub
         // awaiting, so the flag makes extra calls return at once.
         if (polling || IsDemoMode) return;
         polling = true;
+        // A reply that arrives after a switch to demo mode, a logout or a new login is dropped,
+        // so it can't overwrite the snapshot or the state those set.
+        var token = api.Token;
         try
         {
             var (data, user, perms) = await api.SistemAsync();
+            if (IsDemoMode || api.Token != token) return;
             // Server data flagged Demo is moved to the current demo time before pages see it.
             if (data.Demo) Demo.Apply(data, DateTime.Now);
             Sistem = data;
@@ -144,6 +148,7 @@ public sealed class DataHub
             SetState(HubState.Live);
             SistemChanged?.Invoke();
         }
+        catch (Exception) when (IsDemoMode || api.Token != token) { }
         catch (ApiException ex) when (ex.IsAuth)
         {
             Log.Write($"Oturum reddedildi: {ex.Message}");

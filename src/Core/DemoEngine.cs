@@ -240,7 +240,9 @@ public sealed class DemoEngine
         k.Well = sl.Seviye ?? 50;
         k.WellKnown = true;
         k.WellOnline = true;
-        k.WellDebimetreL = 1284000 + i * 97000 + (t % 500000) * (calisiyor ? 0.6 : 0.2);
+        // The totalizer grows at one rate whether or not the pump runs, so a stop never moves it
+        // back.
+        k.WellDebimetreL = 1284000 + i * 97000 + (t % 500000) * 0.6;
         k.PompaDebi = sl.Debi;
         // Run time is t modulo four hours, so it resets every 14400 s.
         k.CalismaSuresi = calisiyor ? (int)(t % 14400) : null;
@@ -304,7 +306,7 @@ public sealed class DemoEngine
     }
 
     /// <summary>Her kuyu için tutarlı ama farklı sahte enerji analizörü ölçümü. V / A / Hz / cos φ
-    /// değerleri zamanla dalgalanır; sayaç kWh değeri pompa çalışırken yükselir.</summary>
+    /// değerleri zamanla dalgalanır; sayaç kWh değeri zamanla yükselir, pompa durunca geri düşmez.</summary>
     private static EnergyMeter DemoMeter(int i, bool run, double t, double kw)
     {
         // Gives a sine of amplitude a and period divisor k; the i*1.7 phase offset keeps each
@@ -339,7 +341,7 @@ public sealed class DemoEngine
             P = new double?[] { Math.Round(pkw / 3), Math.Round(pkw / 3), Math.Round(pkw / 3), Math.Round(pkw) },
             Q = new double?[] { Math.Round(sVA * .55 / 3), Math.Round(sVA * .55 / 3), Math.Round(sVA * .55 / 3), Math.Round(sVA * .55) },
             S = new double?[] { Math.Round(sVA / 3), Math.Round(sVA / 3), Math.Round(sVA / 3), Math.Round(sVA) },
-            Kwh = Math.Round((693900 + i * 1196000 + t * (run ? 0.0095 : 0)) ) / 1000,
+            Kwh = Math.Round((693900 + i * 1196000 + t * 0.0095) ) / 1000,
             Running = run, At = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), AgeSec = 4,
             VPhase = V.Average(), VLine = new double?[] { 387.8 + W(.8, 7), 388.2 + W(.8, 9), 387.9 + W(.8, 11) }.Average(), IAvg = A.Average(), ITot = A.Sum(),
             HzAvg = Hzs.Average(), PfTot = cos, Kw = Math.Round(pkw),
