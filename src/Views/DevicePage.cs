@@ -78,8 +78,9 @@ namespace Obdavel.Scada.Views
         readonly List<Border> bannerSeps = new();
         /// <summary>
         /// barKey remembers the device identity last pushed to the main window's device bar.
-        /// causeKey starts as "?" so that the first RenderCauses call differs even for an empty
-        /// list (key "") and sets the cause box visibility once.
+        /// causeKey starts as "?", and BuildBanner sets it back to "?" with each new cause box, so
+        /// that the first RenderCauses call for a box differs even for an empty list and sets the
+        /// box's visibility once.
         /// </summary>
         string barKey = "", causeKey = "?";
 
@@ -493,7 +494,7 @@ namespace Obdavel.Scada.Views
         {
             // Rebuilds the banner from scratch; the cell and separator lists are cleared so they
             // match only the new cells.
-            HeroHost.Children.Clear(); bannerCells.Clear(); bannerSeps.Clear();
+            HeroHost.Children.Clear(); bannerCells.Clear(); bannerSeps.Clear(); causeKey = "?";
             bannerGlyph = Ui.Icon("\uE768",  22, "#FFFFFF");
             bannerIcon = new Border
             {
@@ -556,9 +557,10 @@ namespace Obdavel.Scada.Views
 
         void RenderCauses(List<EnergyFinding> causes, bool hasEnergy)
         {
-            // Key built from each finding's title and text; advice is not part of it, so a change
-            // in advice alone does not rebuild the rows.
-            string key = string.Join("|", causes.Select(c => c.Title + c.Text));
+            // Key built from each finding's title and text and whether energy data is there (it
+            // decides the link); advice is not part of it, so a change in advice alone does not
+            // rebuild the rows.
+            string key = string.Join("|", causes.Select(c => c.Title + c.Text)) + "|" + hasEnergy;
             if (key == causeKey) return; // veri değişmedi — yeniden kurma
             causeKey = key;
             causeList.Children.Clear();

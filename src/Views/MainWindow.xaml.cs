@@ -140,9 +140,9 @@ public sealed partial class MainWindow : Window
         // Açılışta tam ekran yerine önce büyümüş pencere; F11 ile her zaman tam ekrana geçilebilir.
         if (AppWindow.Presenter is OverlappedPresenter op) op.Maximize();
         // The window is maximized first, so leaving a start-up fullscreen returns to a maximized
-        // frame through ToggleFullScreen.
+        // frame through ToggleFullScreen, which also gives the button its exit icon and tooltip.
         if (AppSettings.StartFullScreen)
-            AppWindow.SetPresenter(AppWindowPresenterKind.FullScreen);
+            ToggleFullScreen();
         // The caption buttons' inset changes with presenter and size, so the caption column is
         // recomputed on both.
         AppWindow.Changed += (_, e) => { if (e.DidPresenterChange || e.DidSizeChange) UpdateCaptionInset(); };

@@ -50,6 +50,16 @@ public sealed partial class ParamsPage : Page
     /// while section is "kalibrasyon".
     /// </summary>
     private DispatcherQueueTimer? calTimer;
+    /// <summary>
+    /// Set by OnNavigatedFrom, so an OnNavigatedTo still awaiting the server starts no timer after
+    /// the page has been left.
+    /// </summary>
+    private bool left;
+    /// <summary>
+    /// The section card that Render put in Body last; a failed post whose own card a rebuild has
+    /// replaced reports its error here.
+    /// </summary>
+    private Forms.Section? shown;
 
     // Flash message to show after the next re-render (kept across renders).
     private (InfoBarSeverity Level, string Title, string Message)? pendingFlash;
@@ -139,6 +149,7 @@ public sealed partial class ParamsPage : Page
         // The first load asks for the location tree; later quiet refreshes do not and rely on
         // KeepTree to keep it.
         await LoadAsync(withTree: true);
+        if (left) return;
 
         // Calibration auto-refresh every 4 s while the calibration section is open;
         // silent, so the page does not flicker.
@@ -154,6 +165,7 @@ public sealed partial class ParamsPage : Page
     {
         base.OnNavigatedFrom(e);
         // Stopping here keeps the timer from issuing requests after the page has been left.
+        left = true;
         calTimer?.Stop();
     }
 
@@ -196,11 +208,14 @@ public sealed partial class ParamsPage : Page
     private async Task LoadAsync(bool withTree, bool quiet = false)
     {
         // quiet = the 4-second calibration auto-refresh: update silently and never
-        // show an error card.
+        // show an error card. A reply for a device the user has since left in the picker is
+        // dropped.
+        var id = Id;
         try
         {
             // tree: the Konum section needs the province/district/settlement tree.
-            var d = await App.Hub.Api.GetAsync($"{Endpoint}?id={Id}" + (withTree ? "&tree=1" : ""));
+            var d = await App.Hub.Api.GetAsync($"{Endpoint}?id={id}" + (withTree ? "&tree=1" : ""));
+            if (id != Id) return;
             // KeepTree runs before data is replaced, because it copies the tree out of the old
             // data.
             KeepTree(d);
@@ -215,7 +230,7 @@ public sealed partial class ParamsPage : Page
         }
         catch (Exception ex)
         {
-            if (quiet) return;
+            if (quiet || id != Id) return;
             Body.Children.Clear();
             var s = Forms.SectionCard("\uE7BA", "Cihaz ayarları alınamadı", ex.Message, "Kaydet", false);
             Body.Children.Add(s.Card);
@@ -321,6 +336,7 @@ public sealed partial class ParamsPage : Page
         // once after the re-render that follows a save.
         if (pendingFlash is { } f) { s.Show(f.Level, f.Title, f.Message); pendingFlash = null; }
 
+        shown = s;
         Body.Children.Add(s.Card);
     }
 
@@ -336,12 +352,13 @@ public sealed partial class ParamsPage : Page
     }
 
     /// <summary>POST a change, show the Turkish message, and re-render from
-    /// the response. On error the user's values stay in the inputs.</summary>
-    private async Task Post(Forms.Section s, object body, string? confirm = null)
+    /// the response. On error the user's values stay in the inputs. Returns whether the change
+    /// was saved.</summary>
+    private async Task<bool> Post(Forms.Section s, object body, string? confirm = null)
     {
         // A declined confirmation returns before the save button is disabled, so nothing changes
         // on screen.
-        if (confirm is not null && !await Confirm(confirm)) return;
+        if (confirm is not null && !await Confirm(confirm)) return false;
         // Disabled while the request runs so the same change cannot be posted twice. On success
         // the whole section is rebuilt with a fresh button.
         s.Save.IsEnabled = false;
@@ -360,13 +377,17 @@ public sealed partial class ParamsPage : Page
             // drive the nav list.
             BuildNav();
             Render();
+            return true;
         }
         catch (Exception ex)
         {
             // On failure the section is not rebuilt, so the user's entries remain and the error
-            // shows on the current card.
+            // shows on the current card, which is the rebuilt one when an earlier post of the same
+            // save replaced s.
+            s = shown ?? s;
             s.Show(InfoBarSeverity.Error, "Kaydedilemedi", ex.Message);
             s.Save.IsEnabled = true;
+            return false;
         }
     }
 
@@ -460,9 +481,9 @@ public sealed partial class ParamsPage : Page
                 if (vals.Any(v => v.Start < 1 || v.Stop > 100 || v.Start >= v.Stop))
                 { s.Show(InfoBarSeverity.Warning, "Seviye hatalı", "Açılış seviyesi kapanış seviyesinden küçük olmalı (ör. %40'ta aç, %90'da kapat)."); return; }
                 // One POST per pump, each awaited in turn; every successful Post rebuilds the page
-                // from that response.
+                // from that response, and the first failure stops the rest so its error stays shown.
                 foreach (var v in vals)
-                    await Post(s, new { id = Id, action = "esik", pompa = v.Pompa, startPct = v.Start, stopPct = v.Stop });
+                    if (!await Post(s, new { id = Id, action = "esik", pompa = v.Pompa, startPct = v.Start, stopPct = v.Stop })) break;
             };
             esik.Children.Add(save);
             s.Body.Children.Add(Panel(esik));

@@ -151,10 +151,13 @@ public sealed partial class SupportPage : Page
     /// </summary>
     private async Task LoadListAsync()
     {
-        // The status key is escaped so any key from meta stays a single query value.
-        try { listData = await App.Hub.Api.GetAsync("api/mobile/support.php?action=list&status=" + Uri.EscapeDataString(status)); }
+        // The status key is escaped so any key from meta stays a single query value. A reply for a
+        // filter the user has since left is dropped.
+        var st = status;
+        try { var d = await App.Hub.Api.GetAsync("api/mobile/support.php?action=list&status=" + Uri.EscapeDataString(st)); if (st != status) return; listData = d; }
         catch (Exception ex)
         {
+            if (st != status) return;
             ListHost.Children.Clear();
             ListHost.Children.Add(Forms.SectionCard("\uE7BA", "Talepler alınamadı", ex.Message).Card);
             return;
@@ -271,8 +274,9 @@ public sealed partial class SupportPage : Page
         JsonNode? data;
         // On failure the placeholder is replaced by an error card and openId keeps the new id, so
         // the list keeps highlighting the ticket that failed to open.
-        try { data = await App.Hub.Api.GetAsync("api/mobile/support.php?action=get&id=" + id); }
-        catch (Exception ex) { DetailHost.Children.Clear(); DetailHost.Children.Add(Forms.SectionCard("\uE7BA", "Talep açılamadı", ex.Message).Card); return; }
+        // A reply that arrives after another ticket or the new-ticket form was opened is dropped.
+        try { data = await App.Hub.Api.GetAsync("api/mobile/support.php?action=get&id=" + id); if (openId != id) return; }
+        catch (Exception ex) { if (openId != id) return; DetailHost.Children.Clear(); DetailHost.Children.Add(Forms.SectionCard("\uE7BA", "Talep açılamadı", ex.Message).Card); return; }
 
         DetailHost.Children.Clear();
         // A message is passed only by callers that have just posted successfully; it is shown at

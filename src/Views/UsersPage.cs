@@ -78,8 +78,9 @@ public sealed partial class UsersPage : Page
         roleFilter.SelectionChanged += (_, _) => RenderList();
         statusFilter.SelectionChanged += (_, _) => RenderList();
         // Narrows the side panel when the page is under 1250 wide. For example, a 1200-wide page
-        // gives 460 and a 1300-wide page gives 540.
-        SizeChanged += (_, e) => PanelCol.Width = new GridLength(e.NewSize.Width < 1250 ? 460 : 540);
+        // gives 460 and a 1300-wide page gives 540. A column collapsed to zero for the notice
+        // stays collapsed.
+        SizeChanged += (_, e) => { if (PanelCol.Width.Value > 0) PanelCol.Width = new GridLength(e.NewSize.Width < 1250 ? 460 : 540); };
     }
 
     /// <summary>
