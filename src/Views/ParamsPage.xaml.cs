@@ -56,8 +56,9 @@ public sealed partial class ParamsPage : Page
     /// </summary>
     private bool left;
     /// <summary>
-    /// The section card that Render put in Body last; a failed post whose own card a rebuild has
-    /// replaced reports its error here.
+    /// The section card that Render put in Body last; a failed post shows its error there, like
+    /// a successful one its message, when a rebuild (an earlier post of the same save, or the
+    /// calibration refresh) has replaced the card it started from.
     /// </summary>
     private Forms.Section? shown;
 
@@ -352,8 +353,8 @@ public sealed partial class ParamsPage : Page
     }
 
     /// <summary>POST a change, show the Turkish message, and re-render from
-    /// the response. On error the user's values stay in the inputs. Returns whether the change
-    /// was saved.</summary>
+    /// the response. On error the user's values stay in the inputs. Returns false when the change
+    /// was declined or failed, or the user picked another device meanwhile.</summary>
     private async Task<bool> Post(Forms.Section s, object body, string? confirm = null)
     {
         // A declined confirmation returns before the save button is disabled, so nothing changes
@@ -362,9 +363,13 @@ public sealed partial class ParamsPage : Page
         // Disabled while the request runs so the same change cannot be posted twice. On success
         // the whole section is rebuilt with a fresh button.
         s.Save.IsEnabled = false;
+        // The reply, or the error, of a post for a device the user has since left in the picker
+        // is not shown on the new device's page.
+        var id = Id;
         try
         {
             var d = await App.Hub.Api.PostAsync(Endpoint, body);
+            if (id != Id) return false;
             // KeepTree must run before data is overwritten, while the old tree is still reachable
             // through data.
             KeepTree(d);   // mutation responses carry section data only
@@ -381,9 +386,9 @@ public sealed partial class ParamsPage : Page
         }
         catch (Exception ex)
         {
+            if (id != Id) return false;
             // On failure the section is not rebuilt, so the user's entries remain and the error
-            // shows on the current card, which is the rebuilt one when an earlier post of the same
-            // save replaced s.
+            // shows on the current card.
             s = shown ?? s;
             s.Show(InfoBarSeverity.Error, "Kaydedilemedi", ex.Message);
             s.Save.IsEnabled = true;
