@@ -51,8 +51,8 @@ public sealed partial class ParamsPage : Page
     /// </summary>
     private DispatcherQueueTimer? calTimer;
     /// <summary>
-    /// Set by OnNavigatedFrom, so an OnNavigatedTo still awaiting the server starts no timer after
-    /// the page has been left.
+    /// Set by OnNavigatedFrom and cleared by OnNavigatedTo, so an OnNavigatedTo still awaiting the
+    /// server starts no timer after the page has been left.
     /// </summary>
     private bool left;
     /// <summary>
@@ -92,6 +92,7 @@ public sealed partial class ParamsPage : Page
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
+        left = false;
         // A parameter that is not a DeviceRef keeps the previous reference instead of clearing it.
         r = e.Parameter as DeviceRef ?? r;
 
