@@ -341,7 +341,7 @@ public sealed class DemoEngine
             P = new double?[] { Math.Round(pkw / 3), Math.Round(pkw / 3), Math.Round(pkw / 3), Math.Round(pkw) },
             Q = new double?[] { Math.Round(sVA * .55 / 3), Math.Round(sVA * .55 / 3), Math.Round(sVA * .55 / 3), Math.Round(sVA * .55) },
             S = new double?[] { Math.Round(sVA / 3), Math.Round(sVA / 3), Math.Round(sVA / 3), Math.Round(sVA) },
-            Kwh = Math.Round((693900 + i * 1196000 + t * 0.0095) ) / 1000,
+            Kwh = Math.Round(693900 + i * 1196000 + t * 0.0095) / 1000,
             Running = run, At = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), AgeSec = 4,
             VPhase = V.Average(), VLine = new double?[] { 387.8 + W(.8, 7), 388.2 + W(.8, 9), 387.9 + W(.8, 11) }.Average(), IAvg = A.Average(), ITot = A.Sum(),
             HzAvg = Hzs.Average(), PfTot = cos, Kw = Math.Round(pkw),
@@ -390,12 +390,11 @@ public sealed class DemoEngine
     /// <summary>Tanıtım için sabit bir olay geçmişi (en yeniden eskiye).</summary>
     public List<EventItem> Events(DateTime now)
     {
-        // Kod holds the age of each event in minutes. Entries are listed in ascending age, so the
-        // output runs newest first. Only the first tuple names its fields; the rest are
-        // positional.
-        var model = new (int Kod, string Baslik, string Mesaj, string Istasyon, string kat, string Durum)[]
+        // Dakika holds the age of each event in minutes. Entries are listed in ascending age, so
+        // the output runs newest first.
+        var model = new (int Dakika, string Baslik, string Mesaj, string Istasyon, string Kategori, string Durum)[]
         {
-            (Kod: 4, Baslik: "Kuyu kapısı açıldı", Mesaj: "Kuyu 3 kapı sensörü: açık", Istasyon: "Kuyu 3", kat: "ariza", Durum: "Açık"),
+            (4, "Kuyu kapısı açıldı", "Kuyu 3 kapı sensörü: açık", "Kuyu 3", "ariza", "Açık"),
             (27, "İnverter uyarısı", "Kuyu 2 — kısa süreli aşırı akım (OC), otomatik toparlandı", "Kuyu 2", "ariza", "Kapandı"),
             (58, "Elektrik geldi", "Şebeke gerilimi normale döndü (392 V)", "Kuyu 1", "diger", "Kapandı"),
             (64, "Elektrik gitti", "Şebeke kesintisi — pompa durdu", "Kuyu 1", "ariza", "Kapandı"),
@@ -414,10 +413,10 @@ public sealed class DemoEngine
         // along with the clock.
         return [.. model.Select(e =>
         {
-            DateTime t = now.AddMinutes(-e.Kod);
+            DateTime t = now.AddMinutes(-e.Dakika);
             return new EventItem
             {
-                Title = e.Baslik, Message = e.Mesaj, Station = e.Istasyon, Category = e.kat, Status = e.Durum,
+                Title = e.Baslik, Message = e.Mesaj, Station = e.Istasyon, Category = e.Kategori, Status = e.Durum,
                 At = t, TimeFull = t.ToString("dd.MM.yyyy HH:mm", Fmt.TR), TimeRelative = Rel(now - t)
             };
         })];
@@ -452,7 +451,7 @@ public sealed class DemoEngine
             Device = st, Devices = stations, From = from.Date, To = to.Date, Today = DateTime.Today,
             MaxFrom = DateTime.Today.AddDays(-365), IsDemo = true
         };
-        (double debi, double _, bool __) = depo ? (160.0, 0.0, false) : Profil[(st.Id - 1) % Profil.Length];
+        var (debi, _, _) = depo ? (160.0, 0.0, false) : Profil[(st.Id - 1) % Profil.Length];
         int pumpSec = 0;
         for (DateTime day = from.Date; day <= to.Date; day = day.AddDays(1))
         {

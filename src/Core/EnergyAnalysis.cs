@@ -63,23 +63,23 @@ public static class EnergyAnalysis
     /// <summary>Şebeke kalitesi + (pompa çalışıyorsa) motor durum değerlendirmesi.</summary>
     public static List<EnergyFinding> Analyze(EnergyMeter m)
     {
-        var F = new List<EnergyFinding>();
+        var findings = new List<EnergyFinding>();
         if (m == null)
         {
-            F.Add(new("info", "Bu kuyuda enerji analizörü yok",
+            findings.Add(new("info", "Bu kuyuda enerji analizörü yok",
                 "Enerji ölçümleri cihazın kendi verilerinden gösteriliyor.", ""));
-            return F;
+            return findings;
         }
         if (!m.Ok)
         {
-            F.Add(new("bad", "Analizör cevap vermiyor",
+            findings.Add(new("bad", "Analizör cevap vermiyor",
                 "Cihaz enerji analizörüne ulaşamadı; değerler güncel değil.",
                 "Analizörün enerjisini ve RS485 kablosunu kontrol edin."));
-            return F;
+            return findings;
         }
         // 900 s is 15 minutes; a null age matches no pattern and gives no warning.
         if (m.AgeSec is > 900)
-            F.Add(new("warn", "Ölçüm eski", "Son ölçüm " + Fmt.Sure(m.AgeSec) + " önce alındı.",
+            findings.Add(new("warn", "Ölçüm eski", "Son ölçüm " + Fmt.Sure(m.AgeSec) + " önce alındı.",
                 "Cihazın sunucu bağlantısını kontrol edin."));
 
         // --- ŞEBEKE GERİLİMİ ---
@@ -95,37 +95,37 @@ public static class EnergyAnalysis
         // The range check runs only when no phase is lost; for example, 230, 120 and 231 V gives
         // "Faz kaybı: L2".
         if (missing.Count > 0 && missing.Count < 3)
-            F.Add(new("bad", "Faz kaybı: " + string.Join(", ", missing),
+            findings.Add(new("bad", "Faz kaybı: " + string.Join(", ", missing),
                 string.Join(", ", missing) + " fazında gerilim yok. Motor iki fazla çalışırsa yanabilir.",
                 "Sigortaları ve şebeke bağlantısını hemen kontrol edin."));
         else if (missing.Count == 3)
-            F.Add(new("bad", "Elektrik yok", "Üç fazda da gerilim yok.",
+            findings.Add(new("bad", "Elektrik yok", "Üç fazda da gerilim yok.",
                 "Şebeke kesintisi olabilir; elektrik idaresi / pano sigortaları."));
         else if ((vMin is < VLow) || (vMax is > VHigh))
-            F.Add(new("warn", (vMin is < VLow) ? "Şebeke gerilimi düşük" : "Şebeke gerilimi yüksek",
+            findings.Add(new("warn", (vMin is < VLow) ? "Şebeke gerilimi düşük" : "Şebeke gerilimi yüksek",
                 $"Faz gerilimleri {N(V[0])} · {N(V[1])} · {N(V[2])} V. Normal aralık {VLow:0}–{VHigh:0} V.",
                 "Uzun sürerse motoru korumak için pompa durdurulmalı; şebeke sağlayıcısına bildirin."));
         else
-            F.Add(new("ok", "Şebeke gerilimi normal",
+            findings.Add(new("ok", "Şebeke gerilimi normal",
                 $"Faz gerilimleri {N(V[0])} · {N(V[1])} · {N(V[2])} V (normal {VLow:0}–{VHigh:0} V).", ""));
 
         // min/max kaydı: şu an normal olsa da geçmişte düşüş olmuş mu
         var hVmin = Min(m.VMin);
         // This is only reported while no phase is currently below 150 V.
         if (hVmin is { } hvm && hvm < VLow && missing.Count == 0)
-            F.Add(new("info", "Geçmişte gerilim düşüşü görülmüş",
+            findings.Add(new("info", "Geçmişte gerilim düşüşü görülmüş",
                 $"Kaydedilen en düşük faz gerilimi {N(hvm)} V (en yüksek {N(Max(m.VMax))} V). Kısa süreli düşüşler motoru zorlar.",
                 "Sık tekrarlanırsa şebeke sağlayıcısına bildirin."));
 
         // Above 2 % gives warn and above 3 % gives bad, so 2.5 is warn and 3.4 is bad; a null
         // value is skipped.
         if (m.UnbV is > 2)
-            F.Add(new(m.UnbV is > 3 ? "bad" : "warn", "Gerilim dengesiz",
+            findings.Add(new(m.UnbV is > 3 ? "bad" : "warn", "Gerilim dengesiz",
                 "Fazlar arası gerilim farkı %" + N(m.UnbV) + ". %2 üzeri motoru ısıtır.", ""));
 
         // The frequency check is skipped when all three phases are lost.
         if (m.HzAvg is { } hz && (hz < 49.5 || hz > 50.5) && missing.Count < 3)
-            F.Add(new("warn", "Şebeke frekansı sınır dışında",
+            findings.Add(new("warn", "Şebeke frekansı sınır dışında",
                 "Frekans " + N(hz, 2) + " Hz (normal 49,5–50,5 Hz).", ""));
 
         // --- AKIM / MOTOR DURUMU ---
@@ -133,8 +133,8 @@ public static class EnergyAnalysis
         {
             // Only an explicit false stops here, so when Running is unknown the motor checks still
             // run.
-            F.Add(new("info", "Pompa çalışmıyor", "Motor şu an akım çekmiyor; güç ve güç faktörü değerleri pompa çalışınca anlam kazanır.", ""));
-            return F;
+            findings.Add(new("info", "Pompa çalışmıyor", "Motor şu an akım çekmiyor; güç ve güç faktörü değerleri pompa çalışınca anlam kazanır.", ""));
+            return findings;
         }
 
         if (m.UnbI is { } ub)
@@ -142,15 +142,15 @@ public static class EnergyAnalysis
             // Above 10 % gives bad, above 5 % gives warn, otherwise ok; for example, 7.2 % gives
             // warn.
             if (ub > 10)
-                F.Add(new("bad", "Faz akımları dengesiz",
+                findings.Add(new("bad", "Faz akımları dengesiz",
                     $"Fazlar arası akım farkı %{N(ub)} ({N(m.I[0])} · {N(m.I[1])} · {N(m.I[2])} A). Motor sargısı veya bağlantıda sorun olabilir.",
                     "Motor klemens ve kontaktör bağlantılarını kontrol ettirin."));
             else if (ub > 5)
-                F.Add(new("warn", "Faz akımlarında fark var",
+                findings.Add(new("warn", "Faz akımlarında fark var",
                     $"Fazlar arası akım farkı %{N(ub)} ({N(m.I[0])} · {N(m.I[1])} · {N(m.I[2])} A). %5 altı idealdir.",
                     "Bir sonraki bakımda bağlantılar kontrol edilmeli."));
             else
-                F.Add(new("ok", "Faz akımları dengeli",
+                findings.Add(new("ok", "Faz akımları dengeli",
                     $"Motor üç fazdan eşit akım çekiyor ({N(m.I[0])} · {N(m.I[1])} · {N(m.I[2])} A, fark %{N(ub)}).", ""));
         }
 
@@ -158,15 +158,15 @@ public static class EnergyAnalysis
         // power factor rating.
         var neg = m.Pf.Take(3).Select((x, i) => (x, i)).Where(p => p.x != null && p.x!.Value < 0).Select(p => "L" + (p.i + 1)).ToList();
         if (neg.Count > 0)
-            F.Add(new("bad", "Ölçüm bağlantısı ters olabilir",
+            findings.Add(new("bad", "Ölçüm bağlantısı ters olabilir",
                 string.Join(" ve ", neg) + " fazında güç faktörü eksi görünüyor. Akım trafosu yönü veya faz sırası ters bağlanmış olabilir; bu yüzden güç ve enerji değerleri olduğundan düşük okunur.",
                 "Analizörün akım trafosu (CT) yönlerini ve faz sırasını kontrol edin."));
         else if (m.PfTot is { } pf)
         {
             // For example, 0.93 gives info, and anything below 0.90 gives warn.
-            if (pf >= 0.95) F.Add(new("ok", "Güç faktörü iyi", "cos φ " + N(pf, 2) + " — çekilen elektrik verimli kullanılıyor.", ""));
-            else if (pf >= 0.90) F.Add(new("info", "Güç faktörü kabul edilebilir", "cos φ " + N(pf, 2) + ". 0,95 ve üzeri idealdir.", ""));
-            else F.Add(new("warn", "Güç faktörü düşük", "cos φ " + N(pf, 2) + ". 0,90'ın altında reaktif enerji cezası riski vardır.",
+            if (pf >= 0.95) findings.Add(new("ok", "Güç faktörü iyi", "cos φ " + N(pf, 2) + " — çekilen elektrik verimli kullanılıyor.", ""));
+            else if (pf >= 0.90) findings.Add(new("info", "Güç faktörü kabul edilebilir", "cos φ " + N(pf, 2) + ". 0,95 ve üzeri idealdir.", ""));
+            else findings.Add(new("warn", "Güç faktörü düşük", "cos φ " + N(pf, 2) + ". 0,90'ın altında reaktif enerji cezası riski vardır.",
                 "Kompanzasyon panosunu kontrol ettirin."));
         }
 
@@ -174,19 +174,18 @@ public static class EnergyAnalysis
         // A over 12 A is 7.0 and rates ok, while 96 A over 12 A is 8 and rates warn.
         if (Max(m.IMax) is { } iMax && m.IAvg is > 2)
         {
-            // This pattern always matches and only binds the ratio to r.
-            if (iMax / m.IAvg.Value is var r)
-                F.Add(r <= 7
-                    ? new("ok", "Kalkış akımı normal", $"Pompa çalışırken en yüksek {N(iMax, 0)} A görülmüş; çalışma akımının {N(r, 1)} katı (7 katına kadar normal).", "")
-                    : new("warn", "Kalkış akımı yüksek", $"En yüksek akım {N(iMax, 0)} A; çalışma akımının {N(r, 1)} katı.",
-                        "Yol verme (yıldız-üçgen / soft starter) kontrol edilmeli."));
+            var r = iMax / m.IAvg.Value;
+            findings.Add(r <= 7
+                ? new("ok", "Kalkış akımı normal", $"Pompa çalışırken en yüksek {N(iMax, 0)} A görülmüş; çalışma akımının {N(r, 1)} katı (7 katına kadar normal).", "")
+                : new("warn", "Kalkış akımı yüksek", $"En yüksek akım {N(iMax, 0)} A; çalışma akımının {N(r, 1)} katı.",
+                    "Yol verme (yıldız-üçgen / soft starter) kontrol edilmeli."));
         }
 
         // This warns when the neutral current exceeds 20 % of the average phase current; for
         // example, with a 20 A average the limit is 4 A, so 5 A warns.
         if (m.IN is { } n && m.IAvg is > 2 && n > m.IAvg.Value * 0.2)
-            F.Add(new("warn", "Nötr akımı yüksek", "Nötr hattında " + N(n) + " A akım var.", "Faz yüklerini ve nötr bağlantısını kontrol edin."));
+            findings.Add(new("warn", "Nötr akımı yüksek", "Nötr hattında " + N(n) + " A akım var.", "Faz yüklerini ve nötr bağlantısını kontrol edin."));
 
-        return F;
+        return findings;
     }
 }

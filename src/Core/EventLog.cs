@@ -121,22 +121,22 @@ public static class EventLog
                         : ("Pompa durdu", k.Mod == "manuel" ? "Manuel modda kapatıldı." : "Otomatik olarak durdu.", "diger")));
                 }
 
-                var DV = d.Depo;
-                if (DV.Tanimli && !DV.Demo)
+                var depo = d.Depo;
+                if (depo.Tanimli && !depo.Demo)
                 {
-                    int ddev = DV.DeviceId ?? 0;
-                    track("d.online", DV.Online ? "1" : "0", DV.Ad, ddev, (prev, v) => v == "1"
+                    int ddev = depo.DeviceId ?? 0;
+                    track("d.online", depo.Online ? "1" : "0", depo.Ad, ddev, (prev, v) => v == "1"
                         ? (prev is null ? null : ("Bağlantı geldi", "Depo cihazı tekrar veri göndermeye başladı.", "diger"))
                         : ("Bağlantı koptu", "Depo cihazından veri gelmiyor.", "ariza"));
 
-                    if (DV.Online)
+                    if (depo.Online)
                     {
                         // A null reading of these nullable reservoir flags is not tracked this
                         // round, so its old value is carried over instead of counting as a change.
-                        if (DV.KlorBitti is bool klor) track("d.klor", klor ? "bitti" : "var", DV.Ad, ddev, (prev, v) => v == "bitti"
+                        if (depo.KlorBitti is bool klor) track("d.klor", klor ? "bitti" : "var", depo.Ad, ddev, (prev, v) => v == "bitti"
                             ? ("Klor tankı bitti", "Klor tankı boş — dozaj yapılamıyor.", "ariza")
                             : (prev is null ? null : ("Klor tankı dolduruldu", "Klor tankında klor var.", "diger")));
-                        if (DV.KapiAcik is bool dkap) track("d.kapi", dkap ? "acik" : "kapali", DV.Ad, ddev, (prev, v) => v == "acik"
+                        if (depo.KapiAcik is bool dkap) track("d.kapi", dkap ? "acik" : "kapali", depo.Ad, ddev, (prev, v) => v == "acik"
                             ? ("Depo kapısı açıldı", "Depo kapı sensörü: açık.", "guvenlik")
                             : (prev is null ? null : ("Depo kapısı kapandı", "Depo kapı sensörü: kapalı.", "guvenlik")));
                     }

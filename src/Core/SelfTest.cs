@@ -7,12 +7,8 @@
  * printed, and the method returns 0 when nothing failed and 1 otherwise.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Obdavel.Scada.Core
@@ -21,7 +17,7 @@ namespace Obdavel.Scada.Core
     {
         public static int Run()
         {
-            var fails = new System.Collections.Generic.List<string>();
+            var fails = new List<string>();
             // Records only the names of failed checks and never throws or returns early, so later
             // checks still run.
             void Expect(bool cond, string name) { if (!cond) fails.Add(name); }
@@ -36,16 +32,16 @@ namespace Obdavel.Scada.Core
                 // ── 1) Yerleşim: 2 ana + 3 ayrı
                 var lay = SchemaLayout.Plan(sistem.Kuyular, 0);
                 Expect(lay.Ana.Count == 2 && lay.Ayri.Count == 3, "yerleşim: 2 ana + 3 ayrı");
-                Expect(Math.Abs(lay.Ana[0].Item2 - 158) < 0.01 && Math.Abs(lay.Ana[1].Item2 - 322) < 0.01,
+                Expect(Math.Abs(lay.Ana[0].Y - 158) < 0.01 && Math.Abs(lay.Ana[1].Y - 322) < 0.01,
                        "yerleşim: ana satır ekseni");
                 Expect(Math.Abs(lay.H - 658) < 0.01 && Math.Abs(lay.W - 1600) < 0.01,
                        "yerleşim: 1600 × 658");
-                Expect(lay.Ayri.All(a => a.Item2 >= 0 && a.Item2 + lay.SideCardW <= lay.W),
+                Expect(lay.Ayri.All(a => a.CardX >= 0 && a.CardX + lay.SideCardW <= lay.W),
                        "yerleşim: alt kartlar sığıyor");
                 // With the extra width argument, the test expects the total width to grow and
                 // every side card to stay inside it, using a looser 0.5 tolerance.
                 var wide = SchemaLayout.Plan(sistem.Kuyular, 2.8);
-                Expect(Math.Abs(wide.W - 1842.4) < 0.5 && wide.Ayri.All(a => a.Item2 + wide.SideCardW <= wide.W),
+                Expect(Math.Abs(wide.W - 1842.4) < 0.5 && wide.Ayri.All(a => a.CardX + wide.SideCardW <= wide.W),
                        "yerleşim: geniş ekranda esner");
 
                 // ── 2) demo hareket eder
