@@ -38,13 +38,11 @@ namespace Obdavel.Scada.Views
     const double NozY = 0.574, NozL = 0.11, NozR = 0.891;
     /// <summary>
     /// Fractions of a tank's side that bound the visible water column, Gx1..Gx2 across and Gy1..Gy2
-    /// down. Gx2 is also reused as the centre offset of the 1.5d fitting images, and Gx1 as the low
-    /// point of the well blink.
+    /// down.
     /// </summary>
     const double Gx1 = 0.250, Gx2 = 0.750, Gy1 = 0.245, Gy2 = 0.775;
     /// <summary>
-    /// Well card geometry. CardX also serves as a corner radius, a ring offset and a font size
-    /// further down, so changing it moves more than the card.
+    /// Well card geometry.
     /// </summary>
     const double CardX = 14, CardW = 200, CardH = 146;
     /// <summary>
@@ -140,7 +138,7 @@ namespace Obdavel.Scada.Views
     /// Width beyond 1600. A positive E spreads the collector, depot and outlet parts apart: W =
     /// 1800 gives E = 200, ManifoldX = 716 and DepotX = 774.
     /// </summary>
-    double E => W - 1600;
+    double E => W - SchemaLayout.MinW;
     double ManifoldX => 660 + 0.28 * E;
     double DepotX => ManifoldX + 58;
     /// <summary>
@@ -253,17 +251,17 @@ namespace Obdavel.Scada.Views
            new ScaleTransform { ScaleX = sx, ScaleY = sy, CenterX = d, CenterY = d / 2 });
     }
     /// <summary>
-    /// The 1.5d square is offset by 0.75d (Gx2) on both axes, so its centre is (cx, cy) and the 'R'
+    /// The 1.5d square is offset by 0.75d on both axes, so its centre is (cx, cy) and the 'R'
     /// mirror pivots there. Any other side value keeps the image unflipped.
     /// </summary>
     void Tee(double cx, double cy, double d, char side) =>
-        Im("te.png", cx - d * Gx2, cy - d * Gx2, d * 1.5, d * 1.5,
-           new ScaleTransform { ScaleX = side == 'R' ? -1 : 1, CenterX = d * Gx2, CenterY = d * Gx2 });
+        Im("te.png", cx - d * 0.75, cy - d * 0.75, d * 1.5, d * 1.5,
+           new ScaleTransform { ScaleX = side == 'R' ? -1 : 1, CenterX = d * 0.75, CenterY = d * 0.75 });
     /// <summary>
     /// Same centring as Tee, never flipped.
     /// </summary>
     void Cross(double cx, double cy, double d) =>
-        Im("hac.png", cx - d * Gx2, cy - d * Gx2, d * 1.5, d * 1.5);
+        Im("hac.png", cx - d * 0.75, cy - d * 0.75, d * 1.5, d * 1.5);
     /// <summary>
     /// A 0.4d × 1.8d flange centred on (x, y), standing across a horizontal pipe.
     /// </summary>
@@ -505,7 +503,7 @@ namespace Obdavel.Scada.Views
             double top = Layout.TopSectionH;
             var sep = new Microsoft.UI.Xaml.Shapes.Line { X1 = 16, Y1 = 0, X2 = W - 16, Y2 = 0, Stroke = Ui.B("#C2D3E2"), StrokeThickness = 1.5, StrokeDashArray = new DoubleCollection { 4 / 3.0, 14 / 3.0 }, StrokeDashCap = PenLineCap.Round, IsHitTestVisible = false };
             Put(sep, 0, top - 4);
-            SectionHead(16, top + DMain, "AYRI DEPOLARA BAĞLI KUYULAR", "Bu kuyuların depolarına henüz cihaz takılmadı — yalnızca kuyular izleniyor");
+            SectionHead(16, top + 20, "AYRI DEPOLARA BAĞLI KUYULAR", "Bu kuyuların depolarına henüz cihaz takılmadı — yalnızca kuyular izleniyor");
         }
     }
     void SectionHead(double x, double yBase, string head, string sub)
@@ -515,7 +513,7 @@ namespace Obdavel.Scada.Views
         tb.Inlines.Add(new Run { Text = "     " + sub, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = Ui.B(Tag) });
         // 14.7 is the 15 pt head run times BaseK, so yBase is the heading's baseline, as in T. The
         // subtitle run shares that line.
-        Put(tb, x, yBase - 14.7);
+        Put(tb, x, yBase - 15 * BaseK);
     }
 
     // Kuyunun toplama hattına bağlandığı parça: uçlarda dirsek, ana hat hizasında haç, arada te.
@@ -540,14 +538,14 @@ namespace Obdavel.Scada.Views
         cur = u.G;
 
         // oy = cy − 73 centres the 146-tall card on the pipe row.
-        double oy = cy - 73;
-        Rect(15, oy + 4, CardW, CardH, "#120C1929", null, 0, CardX, 1);   // contactShadow
+        double oy = cy - CardH / 2;
+        Rect(15, oy + 4, CardW, CardH, "#120C1929", null, 0, 14, 1);   // contactShadow
         // Red fault ring 3 px outside the card, invisible until ApplyWell reaches fault.
         u.Ring = Rect(11, oy - 3, 206, 152, null, "#EF4444", 3, 16, 0);
-        u.Bg = Rect(CardX, oy, CardW, CardH, "#FFFFFF", "#D6E4EF", 1.5, CardX, 1);
+        u.Bg = Rect(CardX, oy, CardW, CardH, "#FFFFFF", "#D6E4EF", 1.5, 14, 1);
         u.Name = T(28, oy + 29, "KUYU " + n, 19, FontWeights.ExtraBold, "#0C1929", 's', 40);
         u.Led = new Microsoft.UI.Xaml.Shapes.Ellipse { Width = 12, Height = 12, Fill = Ui.B("#CBD5E1"), IsHitTestVisible = false };
-        Put(u.Led, 190, oy + CardX);
+        Put(u.Led, 190, oy + 14);
 
         u.PillBg = Rect(26, oy + 38, 176, 24, "#F1F5F9", null, 0, 12, 1);
         u.PillTx = T(114, oy + 55, "—", 12.5, FontWeights.ExtraBold, "#64748B", 'm', 70);
@@ -564,27 +562,27 @@ namespace Obdavel.Scada.Views
         // The tank sits so that its outlet nozzle lies on cy. px is that nozzle's x: 230 + 0.891 ×
         // 120 − 2 = 334.92. The pump and the flowmeter are chained from it with gaps of 24 and 26.
         var pp = BoxOf(Pompa, px + 24, cy, DPipe);
-        var q = BoxOf(Debi, pp.X2 + 26, cy, DPipe);
+        var fm = BoxOf(Debi, pp.X2 + 26, cy, DPipe);
         double mx = ManifoldX;
         // The pipe stops short of the collector so it meets the fitting rather than running
         // through it. It ends at mx for a lone well, at mx − 19 at an elbow, and at mx − 14 at a
         // tee or cross. The flow line is still drawn all the way to mx.
         double end = fit == "none" ? mx : mx - (fit == "elbow" ? DMain : 15) + 1;
         HPipe(px, end, cy, DPipe);
-        RingH(px + CardX, cy, DPipe); RingH(q.X2 + DPipe, cy, DPipe);
+        RingH(px + 14, cy, DPipe); RingH(fm.X2 + 18, cy, DPipe);
         u.Flow = AddFlow(new[] { new[] { P(px, cy), P(mx, cy) } });
         // Drawn before the pump image so the glow shows behind it, centred a little below the
         // pipe.
         u.Glow = Glow((pp.X1 + pp.X2) / 2, cy + 6, pp.W * 0.62, pp.H * 0.5);
-        u.Pump = Place("pompa.png", pp); u.FmImg = Place("debimetre.png", q);
+        u.Pump = Place("pompa.png", pp); u.FmImg = Place("debimetre.png", fm);
         Floor(WellTankX + WellTankS / 2, ty + WellTankS - 2, 45.6, 7);
         // The tank is drawn after the pipe and the flow, so its image covers the start of the
         // pipe.
         u.Water = Tank(WellTankX, ty, WellTankS, waterBrush, out u.TankImg);
-        u.Lvl = T(WellTankX + WellTankS / 2, ty + 69.6, "", DMain, FontWeights.Black, "#FFFFFF", 'm', 0, 110);
+        u.Lvl = T(WellTankX + WellTankS / 2, ty + 69.6, "", 20, FontWeights.Black, "#FFFFFF", 'm', 0, 110);
         T((pp.X1 + pp.X2) / 2, pp.Y - 3, "POMPA", 11.5, FontWeights.ExtraBold, Tag, 'm', 100);
-        T((q.X1 + q.X2) / 2, q.Y - 3, "DEBİMETRE", 11.5, FontWeights.ExtraBold, Tag, 'm', 100);
-        u.Fm = T((q.X1 + q.X2) / 2, cy + 33, "", CardX, FontWeights.Bold, "#0E7490", 'm', 0, 140);
+        T((fm.X1 + fm.X2) / 2, fm.Y - 3, "DEBİMETRE", 11.5, FontWeights.ExtraBold, Tag, 'm', 100);
+        u.Fm = T((fm.X1 + fm.X2) / 2, cy + 33, "", 14, FontWeights.Bold, "#0E7490", 'm', 0, 140);
         // The storyboard is created now but only begun when ApplyWell sees a fault.
         u.Blink = WellBlink(u);
         Hover(u);
@@ -603,12 +601,12 @@ namespace Obdavel.Scada.Views
         var u = new WellVis { Slot = slot };
         u.G = Group(slot);
         cur = u.G;
-        Rect(vx + 1, oy + 4, sz, 60, "#120C1929", null, 0, 13, 1);
+        Rect(vx + 1, oy + 4, sz, SchemaLayout.SideCardH, "#120C1929", null, 0, 13, 1);
         u.Ring = Rect(vx - 3, oy - 3, sz + 6, 66, null, "#EF4444", 3, 15, 0);
-        u.Bg = Rect(vx, oy, sz, 60, "#FFFFFF", "#D6E4EF", 1.5, 13, 1);
+        u.Bg = Rect(vx, oy, sz, SchemaLayout.SideCardH, "#FFFFFF", "#D6E4EF", 1.5, 13, 1);
         u.Name = T(vx + 16, oy + 27, "KUYU " + n, 19, FontWeights.ExtraBold, "#0C1929", 's', 40);
         u.Sub = T(vx + 16, oy + 48, "", 12, FontWeights.SemiBold, "#64748B", 's', 0, 420);
-        u.PillBg = Rect(vx + 168, oy + DPipe, 116, 24, "#F1F5F9", null, 0, 12, 1);
+        u.PillBg = Rect(vx + 168, oy + 18, 116, 24, "#F1F5F9", null, 0, 12, 1);
         u.PillTx = T(vx + 226, oy + 35, "—", 12.5, FontWeights.ExtraBold, "#64748B", 'm', 70, 116);
         u.Led = new Microsoft.UI.Xaml.Shapes.Ellipse { Width = 10, Height = 10, Fill = Ui.B("#CBD5E1"), IsHitTestVisible = false };
         Put(u.Led, vx + sz - 19, oy + 9);
@@ -623,24 +621,24 @@ namespace Obdavel.Scada.Views
 
         // The 104 tank starts 14 below the card. sLy = ty + 0.574 × 104 puts its outlet on the
         // pipe, and sLx = tx + 0.891 × 104 − 2 is the outlet x.
-        double tx = vx + 4, ty = oy + 60 + CardX, sLy = ty + 59.696, sLx = tx + NozR * 104 - 2;
-        PartSpec G0 = Pompa, F0 = Debi;
-        var pp = BoxOf(G0, sLx + DMain, sLy, DPipe);
-        var q = BoxOf(F0, pp.X2 + 22, sLy, DPipe);
+        double ts = SchemaLayout.SideTankS;
+        double tx = vx + 4, ty = oy + SchemaLayout.SideCardH + SchemaLayout.SideGap, sLy = ty + NozY * ts, sLx = tx + NozR * ts - 2;
+        var pp = BoxOf(Pompa, sLx + 20, sLy, DPipe);
+        var fm = BoxOf(Debi, pp.X2 + 22, sLy, DPipe);
         // The ghost depot's right edge matches the card's. xa is the depot's inlet nozzle (NozL)
         // plus 4, where the pipe and the flow end.
-        double bpx = vx + sz - 104, xa = bpx + NozL * 104 + 4;
+        double bpx = vx + sz - ts, xa = bpx + NozL * ts + 4;
         HPipe(sLx, xa, sLy, DPipe);
-        RingH(sLx + 12, sLy, DPipe); RingH(q.X2 + 16, sLy, DPipe); RingH(xa - 8, sLy, DPipe);
+        RingH(sLx + 12, sLy, DPipe); RingH(fm.X2 + 16, sLy, DPipe); RingH(xa - 8, sLy, DPipe);
         u.Flow = AddFlow(new[] { new[] { P(sLx, sLy), P(xa, sLy) } });
         u.Glow = Glow((pp.X1 + pp.X2) / 2, sLy + 6, pp.W * 0.62, pp.H * 0.5);
-        u.Pump = Place("pompa.png", pp); u.FmImg = Place("debimetre.png", q);
-        Floor(tx + 52, ty + 104 - 2, 39.52, 6);
-        u.Water = Tank(tx, ty, 104, waterBrush, out u.TankImg);
-        u.Lvl = T(tx + 52, ty + 60.31999999999999, "", DPipe, FontWeights.Black, "#FFFFFF", 'm', 0, 100);
+        u.Pump = Place("pompa.png", pp); u.FmImg = Place("debimetre.png", fm);
+        Floor(tx + 52, ty + ts - 2, 39.52, 6);
+        u.Water = Tank(tx, ty, ts, waterBrush, out u.TankImg);
+        u.Lvl = T(tx + 52, ty + 0.58 * ts, "", 18, FontWeights.Black, "#FFFFFF", 'm', 0, 100);
         T((pp.X1 + pp.X2) / 2, pp.Y - 3, "POMPA", 11.5, FontWeights.ExtraBold, Tag, 'm', 100);
-        T((q.X1 + q.X2) / 2, q.Y - 3, "DEBİMETRE", 11.5, FontWeights.ExtraBold, Tag, 'm', 100);
-        u.Fm = T((q.X1 + q.X2) / 2, sLy + 31, "", CardX, FontWeights.Bold, "#0E7490", 'm', 0, 140);
+        T((fm.X1 + fm.X2) / 2, fm.Y - 3, "DEBİMETRE", 11.5, FontWeights.ExtraBold, Tag, 'm', 100);
+        u.Fm = T((fm.X1 + fm.X2) / 2, sLy + 31, "", 14, FontWeights.Bold, "#0E7490", 'm', 0, 140);
         u.Blink = WellBlink(u);
         Hover(u);
         wells[slot] = u;
@@ -650,7 +648,7 @@ namespace Obdavel.Scada.Views
         string hedef = data != null && slot < data.Kuyular.Count ? data.Kuyular[slot].Hedef : "Bağlı depo";
         // Called after cur is back on Root, so the ghost tank lies outside the well's group and
         // tapping it does not raise UnitTapped.
-        GhostDepot(bpx, ty, 104, hedef);
+        GhostDepot(bpx, ty, ts, hedef);
     }
 
     // Cihaz takılmamış depo da planda görünür, silik.
@@ -669,9 +667,9 @@ namespace Obdavel.Scada.Views
     static Storyboard WellBlink(WellVis u)
     {
         var sb = new Storyboard();
-        // The ring dips to 0.25 (Gx1) and the LED to 0.35, and both come back, 0.55 s each way.
+        // The ring dips to 0.25 and the LED to 0.35, and both come back, 0.55 s each way.
         // One storyboard drives both, so they stay in step.
-        foreach (var (target, from) in new[] { (u.Ring as UIElement, Gx1), (u.Led, 0.35) })
+        foreach (var (target, from) in new[] { (u.Ring as UIElement, 0.25), (u.Led, 0.35) })
         {
             var da = new DoubleAnimation { From = 1.0, To = from, Duration = new Duration(TimeSpan.FromSeconds(0.55)), AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever };
             Storyboard.SetTarget(da, target); Storyboard.SetTargetProperty(da, "Opacity");
@@ -697,59 +695,59 @@ namespace Obdavel.Scada.Views
     // ——————————— Toplama hattı + depo + çıkış ———————————
     void Plant()
     {
-        // Wx is the collector's x, dx the depot inlet 37 past the depot's left edge, and n the
+        // mx is the collector's x, dx the depot inlet 37 past the depot's left edge, and n the
         // number of top-row wells.
-        double Wx = ManifoldX;
-        double Dorder = DepotX, dx = Dorder + 33 + 4, dy = MainY;
+        double mx = ManifoldX;
+        double depotX = DepotX, dx = depotX + 33 + 4;
         int n = Layout.Ana.Count;
 
         // The vertical trunk runs between the first and last rows, trimmed by DMain − 1 at each
-        // end where the elbows sit. The horizontal run to the depot starts 14 to the right of Wx.
+        // end where the elbows sit. The horizontal run to the depot starts 14 to the right of mx.
         if (n >= 2)
         {
             double y0 = Layout.Ana[0].Y, y1 = Layout.Ana[n - 1].Y;
             bool crossed = false;
-            VPipe(Wx, y0 + DMain - 1, y1 - DMain + 1, DMain);
-            HPipe(Wx + 15 - 1, dx, dy, DMain);
-            Elbow(Wx, y0, DMain, "LD"); Elbow(Wx, y1, DMain, "LU");
+            VPipe(mx, y0 + DMain - 1, y1 - DMain + 1, DMain);
+            HPipe(mx + 15 - 1, dx, MainY, DMain);
+            Elbow(mx, y0, DMain, "LD"); Elbow(mx, y1, DMain, "LU");
             for (int j = 1; j < n - 1; j++)
             {
                 // A middle row gets a cross if it lies on the main line, and a left-facing tee
                 // otherwise.
-                if (ManifoldFit(j) == "cross") { crossed = true; Cross(Wx, MainY, DMain); }
-                else Tee(Wx, Layout.Ana[j].Y, DMain, 'L');
+                if (ManifoldFit(j) == "cross") { crossed = true; Cross(mx, MainY, DMain); }
+                else Tee(mx, Layout.Ana[j].Y, DMain, 'L');
             }
             // When no middle row sits on the main line, a right-facing tee at MainY joins the
             // trunk to the depot run.
-            if (!crossed) Tee(Wx, MainY, DMain, 'R');
-            T(Wx, y0 - 24, "TOPLAMA HATTI", 13, FontWeights.ExtraBold, Lbl, 'm', 120, 220);
+            if (!crossed) Tee(mx, MainY, DMain, 'R');
+            T(mx, y0 - 24, "TOPLAMA HATTI", 13, FontWeights.ExtraBold, Lbl, 'm', 120, 220);
             // The top and bottom halves each animate toward MainY, so the flow converges on the
             // junction.
-            manTop = AddFlow(new[] { new[] { P(Wx, y0), P(Wx, MainY) } });
-            manBot = AddFlow(new[] { new[] { P(Wx, y1), P(Wx, MainY) } });
+            manTop = AddFlow(new[] { new[] { P(mx, y0), P(mx, MainY) } });
+            manBot = AddFlow(new[] { new[] { P(mx, y1), P(mx, MainY) } });
         }
-        else if (n == 1) { HPipe(Wx - 1, dx, MainY, DMain); RingH(Wx + 2, MainY, DMain); }
+        else if (n == 1) { HPipe(mx - 1, dx, MainY, DMain); RingH(mx + 2, MainY, DMain); }
 
         // With no top wells, nothing feeds the depot and neither a collector flow nor a sum badge
         // is drawn.
         if (n >= 1)
         {
-            double A1 = Layout.Ana[n - 1].Y;
+            double lastY = Layout.Ana[n - 1].Y;
             RingH(dx - 8, MainY, DMain);
-            manOut = AddFlow(new[] { new[] { P(Wx, MainY), P(dx, MainY) } });
-            Rect(Wx - 105, A1 + 38, 170, 34, "#ECFEFF", "#67E8F9", 1, 17, 1);
+            manOut = AddFlow(new[] { new[] { P(mx, MainY), P(dx, MainY) } });
+            Rect(mx - 105, lastY + 38, 170, 34, "#ECFEFF", "#67E8F9", 1, 17, 1);
             // The Σ badge hangs under the last top row, centred near the collector.
-            sumIn = T(Wx - DMain, A1 + 61, "Σ — m³/h", 17, FontWeights.ExtraBold, "#0E7490", 'm', 0, 170);
+            sumIn = T(mx - 20, lastY + 61, "Σ — m³/h", 17, FontWeights.ExtraBold, "#0E7490", 'm', 0, 170);
         }
 
         // — Ana depo
-        double cx = Dorder + DepotS / 2, T0 = DepotTop;
+        double cx = depotX + DepotS / 2, T0 = DepotTop;
         // Slot −1 marks the depot for UnitTapped.
         dep = new DepotVis { G = Group(-1) };
         cur = dep.G;
-        Floor(cx, T0 + DepotS - 4, WellTankS, 13);
-        dep.Water = Tank(Dorder, T0, DepotS, waterBrush, out dep.TankImg);
-        dep.Pct = T(cx, T0 + 0.57 * DepotS, "", 50, FontWeights.Black, "#FFFFFF", 'm', 0, MainY);
+        Floor(cx, T0 + DepotS - 4, 120, 13);
+        dep.Water = Tank(depotX, T0, DepotS, waterBrush, out dep.TankImg);
+        dep.Pct = T(cx, T0 + 0.57 * DepotS, "", 50, FontWeights.Black, "#FFFFFF", 'm', 0, 240);
         dep.Name = T(cx, T0 - 38, "ANA DEPO", 22, FontWeights.Black, "#0C1929", 'm', 120, 360);
         dep.ChipBg = Rect(cx - 62, T0 - 30, 124, 26, "#F1F5F9", "#CBD5E1", 1, 13, 1);
         dep.ChipTx = T(cx, T0 - 12, "—", 12.5, FontWeights.ExtraBold, "#64748B", 'm', 70, 124);
@@ -757,7 +755,7 @@ namespace Obdavel.Scada.Views
         // a value text.
         double kx = cx - 92, ky = T0 + DepotS + 6;
         dep.DoorBg = Rect(kx, ky, 184, 40, "#FFFFFF", "#D6E4EF", 1, 11, 1);
-        Rect(kx + 16, ky + 7, DPipe, 26, "#E2E8F0", "#94A3B8", 1, 1.5, 1);
+        Rect(kx + 16, ky + 7, 18, 26, "#E2E8F0", "#94A3B8", 1, 1.5, 1);
         dep.DoorLeaf = Rect(kx + 17.5, ky + 8.5, 15, 24.5, "#64748B");
         // kapı kanadı sol kenarından açılır
         dep.DoorLeaf.RenderTransform = new ScaleTransform { ScaleX = 1.0, CenterX = 0 };
@@ -772,37 +770,37 @@ namespace Obdavel.Scada.Views
         double outY = MainY;
         // ox is the depot's outlet nozzle, at 0.891 of its side less 4. A positive E widens the
         // gaps before the outlet flowmeter and before the valve.
-        double ox = Dorder + NozR * DepotS - 4;
+        double ox = depotX + NozR * DepotS - 4;
         var fm = BoxOf(Debi, ox + 30 + 0.1 * E, outY, DMain);
         var va = BoxOf(Vana, fm.X2 + 36 + 0.10 * E, outY, DMain);
         // şebeke simgesi sağ kenara hizalı kalsın (4px pay)
         double Swidth = Sebeke.W * (DMain / Sebeke.Pd);
         // Swidth is the network icon's width at DMain, 200 × 20/30 ≈ 133.3. So the icon ends about
         // 4 px from the right edge, whatever W is.
-        var yor = BoxOf(Sebeke, W - Swidth - 4, outY, DMain);
+        var seb = BoxOf(Sebeke, W - Swidth - 4, outY, DMain);
         // The outlet pipe stops 2 px inside the network icon, and the flow stops 4 px inside it.
-        HPipe(ox, yor.X1 + 2, outY, DMain);
-        RingH(ox + CardX, outY, DMain); RingH(va.X2 + 40, outY, DMain);
-        outFlow = AddFlow(new[] { new[] { P(ox, outY), P(yor.X1 + 4, outY) } });
+        HPipe(ox, seb.X1 + 2, outY, DMain);
+        RingH(ox + 14, outY, DMain); RingH(va.X2 + 40, outY, DMain);
+        outFlow = AddFlow(new[] { new[] { P(ox, outY), P(seb.X1 + 4, outY) } });
         Place("debimetre.png", fm, hit: false);
         // The network icon is kept in spray and starts at opacity 0.45.
-        spray = Place("sebeke.png", yor, hit: false); spray.Opacity = 0.45;
+        spray = Place("sebeke.png", seb, hit: false); spray.Opacity = 0.45;
         T((fm.X1 + fm.X2) / 2, fm.Y - 7, "ÇIKIŞ DEBİMETRESİ", 13, FontWeights.ExtraBold, Lbl, 'm', 100, 260);
         // Value text at a fixed y of 288, below the outlet line at MainY.
-        dFm = T((fm.X1 + fm.X2) / 2, 288, "—", DMain, FontWeights.ExtraBold, "#0E7490", 'm', 0, CardW);
-        T(yor.X2 - 34, yor.Y + yor.H + 24, "ŞEBEKE", 13, FontWeights.ExtraBold, Lbl, 'm', 100, 140);
+        dFm = T((fm.X1 + fm.X2) / 2, 288, "—", 20, FontWeights.ExtraBold, "#0E7490", 'm', 0, 200);
+        T(seb.X2 - 34, seb.Y + seb.H + 24, "ŞEBEKE", 13, FontWeights.ExtraBold, Lbl, 'm', 100, 140);
 
         // — Klor dozajı (sağ alt)
-        double cw = R1(92.55), tn = R1(va.X2 + 122 + 0.20 * E);
+        double ch = R1(84 * DozH / DozW), tn = R1(va.X2 + 122 + 0.20 * E);
         // tn is the x of the chlorine line, 122 + 0.2E past the valve. The dosing pump image (84
-        // wide, cw tall) spans clp to clm on that line, shifted left by DozFx of its width.
+        // wide, ch tall) spans clp to clm on that line, shifted left by DozFx of its width.
         double clx = R1(tn - DozFx * 84), clp = R1(6.8 * 40);
-        double clm = R1(clp + cw), tly = R1(clm + 24);
+        double clm = R1(clp + ch), tly = R1(clm + 24);
         // sx is where the tank's outlet meets the horizontal chlorine pipe, 58 to the left of tn.
         double sx = R1(tn - 58);
         // tx and ty put the 100 tank's right nozzle (NozR) at sx + 2 and its nozzle height (NozY)
         // on tly. clkY is the dosing point just below the main line at MainY.
-        double tx = R1(sx + 2 - NozR * 100), ty = R1(tly - 57.4), clkY = R1(250);
+        double tx = R1(sx + 2 - NozR * 100), ty = R1(tly - NozY * 100), clkY = R1(250);
         Floor(tx + 50, ty + 100 - 2, 36, 5);
         // Pipes run from the tank to the elbow and up into the pump bottom, then from the pump top
         // up to the dosing point, where a flange sits.
@@ -814,12 +812,12 @@ namespace Obdavel.Scada.Views
         // Two sub-paths: tank → elbow → pump inlet at clm, and pump outlet at clp → dosing point.
         // No flow is drawn across the pump body.
         chemFlow = AddFlow(new[] { P(sx, tly), P(tn, tly), P(tn, clm) }, new[] { P(tn, clp), P(tn, clkY) });
-        cpump = Im("klor-pompa.png", clx, clp, 84, cw);
+        cpump = Im("klor-pompa.png", clx, clp, 84, ch);
         chemWater = Tank(tx, ty, 100, chemBrush, out _, hit: false);   // tıklanamaz
-        dKlor = T(tx + 50, ty + 57.99999999999999, "", 16, FontWeights.Black, "#FFFFFF", 'm', 0, 100);
+        dKlor = T(tx + 50, ty + 0.58 * 100, "", 16, FontWeights.Black, "#FFFFFF", 'm', 0, 100);
         T(tx + 50, ty - 2, "KLOR TANKI", 13, FontWeights.ExtraBold, Lbl, 'm', 100, 180);
-        T(clx + 84 + 10, clp + cw * 0.42, "KLOR DOZAJ", 13, FontWeights.ExtraBold, Lbl, 's', 100);
-        T(clx + 84 + 10, clp + cw * 0.42 + 17, "POMPASI", 13, FontWeights.ExtraBold, Lbl, 's', 100);
+        T(clx + 84 + 10, clp + ch * 0.42, "KLOR DOZAJ", 13, FontWeights.ExtraBold, Lbl, 's', 100);
+        T(clx + 84 + 10, clp + ch * 0.42 + 17, "POMPASI", 13, FontWeights.ExtraBold, Lbl, 's', 100);
     }
 
     // ——————————— Durum ———————————
