@@ -221,12 +221,12 @@ public sealed class DepotMimic
             // −24/scaleW, e.g. −2.4 for the 10 px halo, moves exactly one period, so each repeat
             // continues without a jump. EnableDependentAnimation is needed because XAML otherwise
             // does not run StrokeDashOffset animations.
-            var daD = new DoubleAnimation { From = 0, To = -24 / scaleW,
+            var dash = new DoubleAnimation { From = 0, To = -24 / scaleW,
                 Duration = new Duration(TimeSpan.FromSeconds(0.9)), RepeatBehavior = RepeatBehavior.Forever,
                 EnableDependentAnimation = true };
-            Storyboard.SetTarget(daD, path);
-            Storyboard.SetTargetProperty(daD, "StrokeDashOffset");
-            anim.Children.Add(daD);
+            Storyboard.SetTarget(dash, path);
+            Storyboard.SetTargetProperty(dash, "StrokeDashOffset");
+            anim.Children.Add(dash);
         }
         return anim;
     }
@@ -360,7 +360,7 @@ public sealed class DepotMimic
             Fill = Ui.Gradient(0,0,1,0,(0,"#8F969D"),(.38,"#E1E4E7"),(.62,"#C9CED3"),(1,"#878E95")), IsHitTestVisible = false };
         Put(plinth, 0, 0);
 
-        var outerCap = new Ellipse { Width = OutY, Height = 56,
+        var outerCap = new Ellipse { Width = 322, Height = 56,
             Fill = Ui.Gradient(0,0,1,1,(0,"#E4E7EA"),(1,"#C3C8CD")), Stroke = Ui.B("#A8AFB6"), StrokeThickness = 1, IsHitTestVisible = false };
         Put(outerCap, 214, 330);
 
@@ -384,12 +384,12 @@ public sealed class DepotMimic
         Stroke(LowerArc(L, R, BotY, Rx, Ry), "#3E4A55", 2.2, 0.7);
 
         // Üst kubbe
-        var pasta = new Path { Data = Geo(new Point(L,TopY), true,
+        var dome = new Path { Data = Geo(new Point(L,TopY), true,
              Bz(256.1, 46, 493.9, 46, R, TopY), Arc(L, TopY, Rx, Ry, SweepDirection.Clockwise)),
             Fill = Ui.Gradient(0,0,1,.4,(0,"#6E7C8A"),(.32,"#EEF3F7"),(.55,"#D2DAE2"),(1,"#66747F")), IsHitTestVisible = false };
         // The dome is a Bézier from L to R with both control points at y 46, closed back along the
         // top cap's front rim.
-        Put(pasta, 0, 0);
+        Put(dome, 0, 0);
         Stroke(LowerArc(L, R, TopY, Rx, Ry), "#4A5763", 3.2);
         Stroke(LowerArc(232, 518, 99, 143, Ry), "#FFFFFF", 1.2, 0.55);
 
@@ -523,8 +523,7 @@ public sealed class DepotMimic
             Stroke = Ui.B("#3E4A55"), StrokeThickness = 1.4, IsHitTestVisible = false };
         // The door rectangle is kept in a field, and the small handle is drawn on top of it.
         door = Put(k, 242, 276);
-        k = new Rectangle { Width = 4, Height = 12, RadiusX = 2, RadiusY = 2, Fill = Ui.B("#2F3A44"), IsHitTestVisible = false };
-        Put(k, 264, 302);
+        Put(new Rectangle { Width = 4, Height = 12, RadiusX = 2, RadiusY = 2, Fill = Ui.B("#2F3A44"), IsHitTestVisible = false }, 264, 302);
 
         // Alarm çipleri
         var (kapiCard, kapiText) = Chip(257, 246, 96); kapiChip = kapiCard; kapiText.Text = "KAPI AÇIK";
@@ -542,11 +541,8 @@ public sealed class DepotMimic
         Put(klorRes, 612, 196);
         // The liquid starts with zero height at y 286, inset 4 px from the tank's sides and bottom
         // (tank x 612 to 676, y 196 to 290); the glass overlay added afterwards draws over it.
-        var klorLiquid = new Rectangle { Width = 56, Height = 0, RadiusX = 7, RadiusY = 7,
-            Fill = Ui.Gradient(0,0,1,0,(0,"#65A30D"),(.45,"#D9F99D"),(1,"#4D7C0F")), Opacity = 0.92, IsHitTestVisible = false };
-        // The local variable shadows the field of the same name, so the field is assigned through
-        // this.
-        this.klorLiquid = Put(klorLiquid, 616, 286);
+        klorLiquid = Put(new Rectangle { Width = 56, Height = 0, RadiusX = 7, RadiusY = 7,
+            Fill = Ui.Gradient(0,0,1,0,(0,"#65A30D"),(.45,"#D9F99D"),(1,"#4D7C0F")), Opacity = 0.92, IsHitTestVisible = false }, 616, 286);
         var klorGlass = new Rectangle { Width = 64, Height = 94, RadiusX = 11, RadiusY = 11,
             Fill = Ui.Gradient(0,0,1,0,(0,"#59FFFFFF"),(.25,"#14FFFFFF"),(.7,"#00FFFFFF"),(1,"#33FFFFFF")),
             Stroke = Ui.B("#94A3B8"), StrokeThickness = 1.5, IsHitTestVisible = false };
@@ -556,8 +552,7 @@ public sealed class DepotMimic
         Put(new Rectangle { Width = 24, Height = 10, RadiusX = 3, RadiusY = 3, Fill = Ui.B("#1E3A8A"), IsHitTestVisible = false }, 632, 188);
         T(644, 247.7, "KLOR", 11, FontWeights.Black, "#334155", 'm', 80, 64);
         Im("klor-pompa.png", 548, 228, 56, 62);
-        k = new Rectangle { Width = 6, Height = 23, Fill = Ui.Gradient(0,0,1,0,(0,"#6B7886"),(.5,"#D5DCE3"),(1,"#6B7886")), IsHitTestVisible = false };
-        Put(k, 573, 289);
+        Put(new Rectangle { Width = 6, Height = 23, Fill = Ui.Gradient(0,0,1,0,(0,"#6B7886"),(.5,"#D5DCE3"),(1,"#6B7886")), IsHitTestVisible = false }, 573, 289);
         // The dosing line runs straight down from the pump at x 576, from y 290 to the outlet axis
         // at 318, and has its own dash storyboard.
         dozLine = FlowPath(Geo(new Point(576, 290), false, Ln(576, 318)), Ui.B("#84CC16"), 4);

@@ -1116,8 +1116,7 @@ namespace Obdavel.Scada.Views
                 // The warning shows only when the level setup is not ready and there is a note to
                 // show.
                 autoInfoWarn.Visibility = c.SeviyeHazir || c.SeviyeNot == "" ? Visibility.Collapsed : Visibility.Visible;
-                bool dc2 = p.Edit && !busy;
-                bBoruAc.IsEnabled = bBoruKapat.IsEnabled = dc2;
+                bBoruAc.IsEnabled = bBoruKapat.IsEnabled = dc;
                 Ui.SetActive(bBoruAc, c.BoruCmd == "ac", "ac");
                 Ui.SetActive(bBoruKapat, c.BoruCmd != "ac", "kapat");
             }
@@ -1197,9 +1196,9 @@ namespace Obdavel.Scada.Views
                 tag.Children.Add(Ui.Text(u.Name, 13, FontWeights.SemiBold, "#5A6B7D"));
                 head.Children.Add(tag);
                 // The online state sets both this status text and the card's border colour below.
-                var dot = Ui.Text(u.Online ? "ÇEVRİMİÇİ" : "ÇEVRİMDIŞI", 11.5, FontWeights.Bold, u.Online ? "#059669" : "#94A3B8", 40);
-                dot.HorizontalAlignment = HorizontalAlignment.Right;
-                head.Children.Add(dot);
+                var onlineText = Ui.Text(u.Online ? "ÇEVRİMİÇİ" : "ÇEVRİMDIŞI", 11.5, FontWeights.Bold, u.Online ? "#059669" : "#94A3B8", 40);
+                onlineText.HorizontalAlignment = HorizontalAlignment.Right;
+                head.Children.Add(onlineText);
                 grid.Children.Add(head);
 
                 var row1 = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };

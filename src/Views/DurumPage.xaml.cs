@@ -55,10 +55,9 @@ public sealed partial class DurumPage : Page
     }
 
     /// <summary>
-    /// Summary tiles from Ui.Kpi; Item2 is the big number and Item3 the note line, matching the
-    /// names Tone gives them.
+    /// Summary tiles from Ui.Kpi: the card, its big number, its note line and its icon.
     /// </summary>
-    private (Border, TextBlock, TextBlock, Border) kTop, kRun, kBad, kOff;
+    private (Border Card, TextBlock Value, TextBlock Note, Border Icon) kTop, kRun, kBad, kOff;
     private Border banner = null!, bannerIcon = null!;
     private FontIcon bannerGlyph = null!;
     private TextBlock bannerTitle = null!, bannerText = null!;
@@ -136,10 +135,10 @@ public sealed partial class DurumPage : Page
         updated.VerticalAlignment = VerticalAlignment.Center;
         right.Children.Add(updated);
 
-        var refresh = Ui.ActionButton("SCADA ekranı", "\uE9D9", false);
+        var scadaBtn = Ui.ActionButton("SCADA ekranı", "\uE9D9", false);
         // App.MainWin may be null, in which case the click does nothing.
-        refresh.Click += (_, _) => App.MainWin?.Go("scada", null);
-        right.Children.Add(refresh);
+        scadaBtn.Click += (_, _) => App.MainWin?.Go("scada", null);
+        right.Children.Add(scadaBtn);
         Grid.SetColumn(right, 1);
         head.Children.Add(right);
         Body.Children.Add(head);
@@ -153,14 +152,14 @@ public sealed partial class DurumPage : Page
         kOff = Ui.Kpi("Çevrimdışı", "\uEB5E", "#475569");
 
         var kpis = new Grid { ColumnSpacing = 14 };
-        int klm = 0;
+        int col = 0;
         foreach (var k in new[] { kTop, kRun, kBad, kOff })
         {
             kpis.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             // Tile numbers are enlarged here rather than in Ui.Kpi.
-            k.Item2.FontSize = 30;
-            Grid.SetColumn(k.Item1, klm++);
-            kpis.Children.Add(k.Item1);
+            k.Value.FontSize = 30;
+            Grid.SetColumn(k.Card, col++);
+            kpis.Children.Add(k.Card);
         }
         content.Children.Add(kpis);
 
@@ -291,7 +290,7 @@ public sealed partial class DurumPage : Page
     /// </summary>
     private sealed record Snap(int Slot, string Ad, bool Depo, bool Online, bool Calisiyor,
         string Mod, List<string> Bad, List<string> Warn, string SonVeri,
-        (string, string)[] Vals, string Big, string BigSub);
+        (string Title, string Value)[] Vals, string Big, string BigSub);
 
     /// <summary>
     /// Produces wells first in list order, then at most one tank at the end.
@@ -381,12 +380,12 @@ public sealed partial class DurumPage : Page
 
             // Volume returns a number text and a unit; a "—" number means no value and is shown
             // alone, without the unit.
-            var (volCap, volU) = WellMimic.Volume(depo.CikisLitre);
+            var (volVal, volU) = WellMimic.Volume(depo.CikisLitre);
 
             // Outflow rate is preferred, and the delivered volume is the fallback.
             var pair = depo.CikisDebi is double cd
                 ? ("Çıkış debisi", Fmt.N(cd, 1) + " m³/h")
-                : ("Çıkan su", volCap == "—" ? "—" : volCap + " " + volU);
+                : ("Çıkan su", volVal == "—" ? "—" : volVal + " " + volU);
 
             // Slot -1 marks the tank; with Mod empty and Calisiyor false, a healthy online tank is
             // painted "ok", never "run" or "stop". Big shows the level as a percentage, or NORMAL
@@ -731,8 +730,8 @@ public sealed partial class DurumPage : Page
         {
             // Titles are upper-cased; values turn grey when the device is offline, since they are
             // then its last known readings.
-            c.Vals[i].Title.Text = Fmt.Upper(s.Vals[i].Item1);
-            c.Vals[i].Value.Text = s.Vals[i].Item2;
+            c.Vals[i].Title.Text = Fmt.Upper(s.Vals[i].Title);
+            c.Vals[i].Value.Text = s.Vals[i].Value;
             c.Vals[i].Value.Foreground = Ui.B(s.Online ? "#0C1929" : "#94A3B8");
         }
 
@@ -782,20 +781,20 @@ public sealed partial class DurumPage : Page
         var off = list.Where(s => !s.Online).ToList();
 
         // ---- 4'lü özet kutuları --------------------------------------
-        kTop.Item2.Text = total.ToString(Fmt.TR);
+        kTop.Value.Text = total.ToString(Fmt.TR);
         // At most one tank snapshot exists, so the note can say "1 depo" outright.
-        kTop.Item3.Text = kuyu + " kuyu" + (list.Any(s => s.Depo) ? " · 1 depo" : "");
+        kTop.Note.Text = kuyu + " kuyu" + (list.Any(s => s.Depo) ? " · 1 depo" : "");
 
-        kRun.Item2.Text = run + " / " + kuyu;
-        kRun.Item3.Text = run == 0 ? "Şu an çalışan kuyu yok" : "kuyu çalışıyor";
+        kRun.Value.Text = run + " / " + kuyu;
+        kRun.Note.Text = run == 0 ? "Şu an çalışan kuyu yok" : "kuyu çalışıyor";
 
         // The problem tile counts faulty and warned devices together, and its note names the worse
         // kind.
-        kBad.Item2.Text = (bad.Count + warn.Count).ToString(Fmt.TR);
-        kBad.Item3.Text = bad.Count > 0 ? "arıza var" : warn.Count > 0 ? "uyarı var" : "sorun yok";
+        kBad.Value.Text = (bad.Count + warn.Count).ToString(Fmt.TR);
+        kBad.Note.Text = bad.Count > 0 ? "arıza var" : warn.Count > 0 ? "uyarı var" : "sorun yok";
 
-        kOff.Item2.Text = off.Count.ToString(Fmt.TR);
-        kOff.Item3.Text = off.Count == 0 ? "hepsi bağlı" : "bağlantı yok";
+        kOff.Value.Text = off.Count.ToString(Fmt.TR);
+        kOff.Note.Text = off.Count == 0 ? "hepsi bağlı" : "bağlantı yok";
 
         // Tone gets "none" when nothing applies, which selects its neutral default colours.
         Tone(kBad, bad.Count > 0 ? "bad" : warn.Count > 0 ? "warn" : "none", "#DC2626");

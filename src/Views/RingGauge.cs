@@ -12,7 +12,7 @@ using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Obdavel.Scada.Views;
 
-/// <summary>위젯풍 원형 게이지</summary>
+/// <summary>Halka biçimli gösterge.</summary>
 public sealed class RingGauge : Grid
 {
     /// <summary>
@@ -30,7 +30,7 @@ public sealed class RingGauge : Grid
         ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-        // 바탕 트랙 + 진행 호
+        // zemin halkası + ilerleme yayı
         Grid ringHost = new() { Width = size, Height = size };
         ringHost.Children.Add(new Ellipse { Stroke = Ui.B("#E8EEF4"), StrokeThickness = 12, Margin = new Thickness(0) });
         arc.Stroke = Ui.B(color);
@@ -47,10 +47,10 @@ public sealed class RingGauge : Grid
         SetRatio(0);
     }
 
-    /// <summary>색상 변경</summary>
+    /// <summary>Renk değişimi.</summary>
     public void SetColor(string color) => arc.Stroke = Ui.B(color);
 
-    /// <summary>0~1 비율 → 호 그리기 (12시 방향에서 시작, 시계방향)</summary>
+    /// <summary>0–1 oranı → yay çizimi (saat 12 yönünden başlar, saat yönünde).</summary>
     public void SetRatio(double ratio)
     {
         // NaN becomes 0. The upper clamp keeps the end point from meeting the start point, which

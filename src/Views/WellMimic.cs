@@ -136,7 +136,7 @@ public sealed class WellMimic
     {
         // The glass is the middle half of a square image of side s. For the well at (34, 44, 200)
         // this gives x 84, width 100, top 93 and bottom 199.
-        double inX = R1(x + 0.250 * s), inW = R1(0.5 * s), top = R1(y + 0.245 * s), bot = R1(y + 0.775 * s);
+        double inX = R1(x + Gx1 * s), inW = R1(0.5 * s), top = R1(y + Gy1 * s), bot = R1(y + Gy2 * s);
         var glass = new Rectangle { Width = inW, Height = bot - top }; glass.Fill = Ui.B("#C9D9E7"); glass.IsHitTestVisible = false;
         Put(glass, inX, top);
         // Fill starts at zero height on the glass bottom and is added before the highlight and
@@ -209,7 +209,7 @@ public sealed class WellMimic
         double x0 = 210.2, xEnd = 904.92;
         // Gives the destination tank top as about 60.07. With size 172 its inner glass is centred
         // on x 970, the x its labels use.
-        double c = py - 98.728; // destination tank top
+        double destTop = py - 98.728;
         PathGeometry Geo()
         {
             var g = new PathGeometry();
@@ -270,10 +270,10 @@ public sealed class WellMimic
         lvlCap = T(134, 174, "KUYU SEVİYESİ", 10.5, FontWeights.Bold, "#E6FFFFFF", 'm', 60, 150);
 
         // destination tank
-        Floor(970, c + 172 - 4, 172 * 0.36, 7);
-        dest = Tank(884, c, 172, out destImg);
-        destName = T(970, c - 4, Fmt.Upper(hedef), 13.5, FontWeights.ExtraBold, "#0C1929", 'm', 60, 220);
-        destLvl = T(970, c + 172 * 0.570, "", 22, FontWeights.Black, "#FFFFFF", 'm', 0, 140);
+        Floor(970, destTop + 172 - 4, 172 * 0.36, 7);
+        dest = Tank(884, destTop, 172, out destImg);
+        destName = T(970, destTop - 4, Fmt.Upper(hedef), 13.5, FontWeights.ExtraBold, "#0C1929", 'm', 60, 220);
+        destLvl = T(970, destTop + 172 * 0.570, "", 22, FontWeights.Black, "#FFFFFF", 'm', 0, 140);
 
         bHz = Badge((pump.X1 + pump.X2) / 2, 236, 168, "FREKANS");
         bDebi = Badge((dBox.X1 + dBox.X2) / 2, 236, 180, "POMPA DEBİSİ");
