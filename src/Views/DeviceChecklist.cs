@@ -1,4 +1,4 @@
-/* Obdavel.Scada · Views/TurSiniflari.cs
+/* Obdavel.Scada · Views/DeviceChecklist.cs
  · Cihaz onay listesi (DeviceChecklist). */
 
 using Obdavel.Scada.Core;

@@ -28,7 +28,7 @@ public static class Forms
     public static StackPanel Field(string label, FrameworkElement input, string? hint = null)
     {
         var p = new StackPanel { Spacing = 5, MinWidth = 160 };
-        p.Children.Add(Ui.Text(Obdavel.Scada.Core.Fmt.Upper(label), 11.5, FontWeights.Bold, "#5A6B7D", 50));
+        p.Children.Add(Ui.Text(Fmt.Upper(label), 11.5, FontWeights.Bold, "#5A6B7D", 50));
         p.Children.Add(input);
         // A hint is added only when it is non-empty, and it wraps instead of trimming so that long
         // hints flow onto several lines.

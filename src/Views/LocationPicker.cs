@@ -1,4 +1,4 @@
-/* Obdavel.Scada · Views/KonumSecim.cs
+/* Obdavel.Scada · Views/LocationPicker.cs
  · İl / İlçe / Köy·Mahalle seçici. */
 
 using System.Text.Json.Nodes;

@@ -23,7 +23,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Shapes;
-using A_ = Obdavel.Scada.App;
 
 namespace Obdavel.Scada.Views;
 
@@ -97,7 +96,7 @@ public sealed partial class UsersPage : Page
 
         // In demo mode or when logged out no request is made. The add button is hidden, the side
         // column is collapsed to zero width, and only the notice is shown.
-        if (A_.Hub.IsDemoMode || A_.Hub.State == Core.HubState.LoggedOut)
+        if (App.Hub.IsDemoMode || App.Hub.State == HubState.LoggedOut)
         {
             add.Visibility = Visibility.Collapsed;
             PanelCol.Width = new GridLength(0);
@@ -141,7 +140,7 @@ public sealed partial class UsersPage : Page
     /// </summary>
     private async Task LoadAsync(int? select = null, string? message = null)
     {
-        try { data = await A_.Hub.Api.GetAsync(Endpoint); }
+        try { data = await App.Hub.Api.GetAsync(Endpoint); }
         catch (Exception ex)
         {
             // On a failed request only the side panel is replaced with an error card. data,
@@ -177,7 +176,7 @@ public sealed partial class UsersPage : Page
     {
         try
         {
-            var res = await A_.Hub.Api.PostAsync(Endpoint, body);
+            var res = await App.Hub.Api.PostAsync(Endpoint, body);
             await LoadAsync(J.Int(res, "id") is > 0 and var id ? id : selectedId, J.Str(res, "message", "Kaydedildi."));
             return true;
         }
@@ -192,15 +191,15 @@ public sealed partial class UsersPage : Page
         // same flag with opposite results, so they always add up to the total. Admins, and any
         // role other than il, ilce or muhtar, count only in the total.
         StatsHost.Children.Clear();
-        var list = Users.ToList();
+        var users = Users.ToList();
         var cards = new List<UIElement>();
         (string Label, int Value, string Glyph, string Color)[] stats =
         [
-            ("Toplam kullanıcı", list.Count, "\uE716", "#0891B2"),
-            ("Aktif", list.Count(u => J.Bool(u, "active", false)), "\uE73E", "#059669"),
-            ("Pasif", list.Count(u => !J.Bool(u, "active", false)), "\uE711", "#475569"),
-            ("İl / ilçe yöneticisi", list.Count(u => J.Str(u, "role", "") is "il" or "ilce"), "\uE7EF", "#2563EB"),
-            ("Muhtar", list.Count(u => J.Str(u, "role", "") == "muhtar"), "\uE80F", "#7C3AED"),
+            ("Toplam kullanıcı", users.Count, "\uE716", "#0891B2"),
+            ("Aktif", users.Count(u => J.Bool(u, "active", false)), "\uE73E", "#059669"),
+            ("Pasif", users.Count(u => !J.Bool(u, "active", false)), "\uE711", "#475569"),
+            ("İl / ilçe yöneticisi", users.Count(u => J.Str(u, "role", "") is "il" or "ilce"), "\uE7EF", "#2563EB"),
+            ("Muhtar", users.Count(u => J.Str(u, "role", "") == "muhtar"), "\uE80F", "#7C3AED"),
         ];
         foreach (var (label, value, glyph, color) in stats)
         {
@@ -308,14 +307,14 @@ public sealed partial class UsersPage : Page
         var selected = id == selectedId;
         var name = NameOf(u);
 
-        var id2 = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 1 };
+        var nameBlock = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 1 };
         var nm = Ui.Text(name, 15, FontWeights.Bold, active ? "#0C1929" : "#5A6B7D"); nm.TextTrimming = TextTrimming.CharacterEllipsis;
-        id2.Children.Add(nm);
+        nameBlock.Children.Add(nm);
         // The phone and its separator are appended only when the phone is non-empty.
         var sub = Ui.Text("@" + J.Str(u, "username", "") + (J.Str(u, "phone", "") is { Length: > 0 } ph ? "  ·  " + ph : ""),
             12.5, FontWeights.Normal, "#5A6B7D");
         sub.TextTrimming = TextTrimming.CharacterEllipsis;
-        id2.Children.Add(sub);
+        nameBlock.Children.Add(sub);
 
         var scope = Ui.Text(J.Str(u, "scopeLine", "—"), 12.5, FontWeights.Normal, "#5A6B7D");
         scope.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -336,8 +335,8 @@ public sealed partial class UsersPage : Page
         var avatar = Avatars.View(id, J.Int(u, "avatar") ?? 0, name, 44);
         avatar.Opacity = active ? 1 : 0.6;
         grid.Children.Add(avatar);
-        Grid.SetColumn(id2, 1);
-        grid.Children.Add(id2);
+        Grid.SetColumn(nameBlock, 1);
+        grid.Children.Add(nameBlock);
         var badge = RoleBadge(J.Str(u, "role", ""), J.Str(u, "roleLabel", ""));
         badge.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(badge, 2);
@@ -397,7 +396,7 @@ public sealed partial class UsersPage : Page
         var isAdmin = role == "admin";
         // The comparison is false when no user is signed in, because the right-hand side is then
         // null.
-        var isSelf = id == A_.Hub.User?.Id;
+        var isSelf = id == App.Hub.User?.Id;
         var active = J.Bool(u, "active", false);
         var name = NameOf(u);
 
@@ -496,7 +495,7 @@ public sealed partial class UsersPage : Page
             if (isSelf)
             {
                 var mine = Ui.ActionButton("Hesabım", "\uE77B", true);
-                mine.Click += (_, _) => A_.MainWin?.Go("hesap");
+                mine.Click += (_, _) => App.MainWin?.Go("hesap");
                 note.Children.Add(mine);
             }
             PanelHost.Children.Add(Ui.Card(note, 16));
@@ -639,9 +638,9 @@ public sealed partial class UsersPage : Page
     private void PhotoMenu(JsonNode u, FrameworkElement anchor, InfoBar status)
     {
         var id = J.Int(u, "id") ?? 0;
-        var has = J.Int(u, "avatar") ?? 0;
+        var avatarVersion = J.Int(u, "avatar") ?? 0;
         var flyout = new MenuFlyout();
-        var pick = new MenuFlyoutItem { Text = has > 0 ? "Yeni fotoğraf seç" : "Fotoğraf seç", Icon = new FontIcon { Glyph = "\uE722" } };
+        var pick = new MenuFlyoutItem { Text = avatarVersion > 0 ? "Yeni fotoğraf seç" : "Fotoğraf seç", Icon = new FontIcon { Glyph = "\uE722" } };
         pick.Click += async (_, _) =>
         {
             try
@@ -652,13 +651,13 @@ public sealed partial class UsersPage : Page
                 var ver = await Avatars.UploadAsync(id, data64);
                 // For the signed-in user's own photo, the main window also gets the new version,
                 // so its own avatar updates as well.
-                if (id == A_.Hub.User?.Id) A_.MainWin?.SetOwnAvatar(ver);
+                if (id == App.Hub.User?.Id) App.MainWin?.SetOwnAvatar(ver);
                 await LoadAsync(id, "Profil fotoğrafı kaydedildi.");
             }
             catch (Exception ex) { Fail(status, "Fotoğraf yüklenemedi", ex.Message); }
         };
         flyout.Items.Add(pick);
-        if (has > 0)
+        if (avatarVersion > 0)
         {
             var remove = new MenuFlyoutItem { Text = "Fotoğrafı kaldır", Icon = new FontIcon { Glyph = "\uE74D" } };
             remove.Click += async (_, _) =>
@@ -667,7 +666,7 @@ public sealed partial class UsersPage : Page
                 {
                     await Avatars.DeleteAsync(id);
                     // Same for removal: the main window's own avatar gets version 0.
-                    if (id == A_.Hub.User?.Id) A_.MainWin?.SetOwnAvatar(0);
+                    if (id == App.Hub.User?.Id) App.MainWin?.SetOwnAvatar(0);
                     await LoadAsync(id, "Profil fotoğrafı kaldırıldı.");
                 }
                 catch (Exception ex) { Fail(status, "Fotoğraf kaldırılamadı", ex.Message); }
@@ -746,7 +745,7 @@ public sealed partial class UsersPage : Page
                 {
                     err.Title = $"Şifre en az {PasswordMin} karakter olmalı."; err.IsOpen = true; e.Cancel = true; return;
                 }
-                await A_.Hub.Api.PostAsync(Endpoint, new { action = "reset_password", id = J.Int(u,"id") ?? 0, password = pw.Password });
+                await App.Hub.Api.PostAsync(Endpoint, new { action = "reset_password", id = J.Int(u,"id") ?? 0, password = pw.Password });
                 // done is set only after the request returns without an exception; a non-empty
                 // done is the signal that the second dialog may be shown.
                 done = pw.Password;
@@ -1046,9 +1045,9 @@ public sealed partial class UsersPage : Page
             rolePanel.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             var glyph = key switch { "il" => "\uE7EF", "ilce" => "\uE707", _ => "\uE80F" };
             var inner = new StackPanel { Spacing = 4 };
-            var gphicon = Ui.Icon(glyph, 18, "#0891B2");
-            gphicon.HorizontalAlignment = HorizontalAlignment.Left;
-            inner.Children.Add(gphicon);
+            var icon = Ui.Icon(glyph, 18, "#0891B2");
+            icon.HorizontalAlignment = HorizontalAlignment.Left;
+            inner.Children.Add(icon);
             inner.Children.Add(Ui.Text(J.Str(r, "label", ""), 14, FontWeights.Bold, "#0C1929"));
             var desc = Ui.Text(J.Str(r, "description", ""), 11.5, FontWeights.Normal, "#5A6B7D");
             desc.TextWrapping = TextWrapping.Wrap;
@@ -1140,7 +1139,7 @@ public sealed partial class UsersPage : Page
                 // The payload clears fields the role does not use: no district for il, no
                 // settlement unless muhtar, and an empty device list unless muhtar. Updates send
                 // an empty password.
-                var res = await A_.Hub.Api.PostAsync(Endpoint, new
+                var res = await App.Hub.Api.PostAsync(Endpoint, new
                 {
                     action = isNew ? "create" : "update", id,
                     username = username.Text.Trim(), password = isNew ? password.Password : "",
