@@ -293,10 +293,10 @@ public sealed partial class MainWindow : Window
         // the stamp is hidden as well. BuildNav runs only when the 1780 line is crossed, so
         // resizing within a band costs no rebuild.
         double w = Root.ActualWidth;
-        bool none = w < 1780;
+        bool narrow = w < 1780;
         updatedBox.Visibility = w < 1500 ? Visibility.Collapsed : Visibility.Visible;
-        if (none == compact) return;
-        compact = none;
+        if (narrow == compact) return;
+        compact = narrow;
         BuildNav();
     }
 
@@ -328,7 +328,7 @@ public sealed partial class MainWindow : Window
         connPill = pill; connDot = dot; connText = txt;
         RightTools.Children.Add(connPill);
 
-        // Son yenileme damgası (v6 "Update").
+        // Son yenileme damgası.
         updatedBox = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 0 };
         updatedBox.Children.Add(Ui.Text("SON GÜNCELLEME", 9.5, FontWeights.Bold, "#5A6B7D", 60));
         updatedText = Ui.Text("—", 12.5, FontWeights.SemiBold, "#0C1929");
@@ -636,7 +636,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     public void OpenDevice(DeviceRef r) => Go("cihaz", r);
 
-    // ---- otomasyon (A7.1-A7.2): launch argümanları — sunum ve doğrulama için ----
+    // ---- otomasyon: launch argümanları — sunum ve doğrulama için ----
     // --goruntu=<dosya.png>  : açıldıktan birkaç sn sonra pencere görüntüsünü kaydet, kapat
     // --sayfa=<anahtar>      : belirtilen sayfaya git (basit|scada|kuyu:3|depo|hesap|giris|olaylar|ayarlar|destek)
     public Task SaveSnapshotAsync(string path) => Ui.SaveSnapshotAsync(Root, path);
@@ -672,7 +672,7 @@ public sealed partial class MainWindow : Window
         var sayfa = p is null ? null : p[8..].ToLowerInvariant();
         if (string.IsNullOrEmpty(sayfa)) return;
         // "depo" opens the device for RefFor(-1).
-        if (sayfa == "depo") { OpenDevice(App.Hub.RefFor(-1)); return; }   // v6: depo ayrı bir cihazıdır
+        if (sayfa == "depo") { OpenDevice(App.Hub.RefFor(-1)); return; }   // depo ayrı bir cihazıdır
         // The number is 1-based: "kuyu:3" opens RefFor(2). A non-number or a value below 1 falls
         // through to the check at the end, which does not match, so nothing opens.
         if (sayfa.StartsWith("kuyu:") && int.TryParse(sayfa[5..], out var g) && g >= 1)

@@ -291,8 +291,6 @@ public sealed partial class ParamsPage : Page
                 : new Border { Width = 28, Height = 28, Child = Ui.Icon(icon, 16, "#0891B2") };
             pills.Children.Add(mark);
             pills.Children.Add(new TextBlock { Text = label, FontSize = 14.5, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center });
-            // Copies the loop variable into a local that the click handler below captures.
-            var key2 = key;
             bool on = key == section;
             var btn = new Button { Content = pills, HorizontalAlignment = HorizontalAlignment.Stretch,
                 HorizontalContentAlignment = HorizontalAlignment.Left, Height = 50, CornerRadius = new CornerRadius(12),
@@ -302,7 +300,7 @@ public sealed partial class ParamsPage : Page
             Ui.Paint(btn, on ? "#ECFEFF" : "#00000000", on ? "#0E7490" : "#0C1929",
                      on ? "#3D0891B2" : "#00000000", "#EEF6FA", "#0C1929");
             // Switching sections only rebuilds from the data already held; no request is made.
-            btn.Click += (_, _) => { section = key2; BuildNav(); Render(); };
+            btn.Click += (_, _) => { section = key; BuildNav(); Render(); };
             NavList.Children.Add(btn);
         }
     }
@@ -730,7 +728,7 @@ public sealed partial class ParamsPage : Page
                 // Work must be 1–600 s and rest 0–999 min; an empty box (null) fails as well.
                 var w = Forms.Val(row.Work); if (w is null || w < 1 || w > 600)
                 { s.Show(InfoBarSeverity.Warning, "Değer hatalı", "Çalışma süresi 1–600 sn arasında olmalıdır."); return; }
-                var r2 = Forms.Val(row.Rest); if (r2 is null || r2 < 0 || r2 > 999)
+                var rest = Forms.Val(row.Rest); if (rest is null || rest < 0 || rest > 999)
                 { s.Show(InfoBarSeverity.Warning, "Değer hatalı", "Bekleme 0–999 dk arasında olmalıdır."); return; }
             }
             await Post(s, new
@@ -840,7 +838,7 @@ public sealed partial class ParamsPage : Page
             if (items.Count == 0 && wellAmount == "")
             { s.Show(InfoBarSeverity.Warning, "Değer girin", "En az bir debimetre için litre değeri girin (100 pulse = ? L)."); return; }
             // An empty well value is sent as null.
-            await Post(s, new { id = Id, action = "debimetre", depots = items, wellLitre = wellAmount == "" ? (string?)null : wellAmount }, null);
+            await Post(s, new { id = Id, action = "debimetre", depots = items, wellLitre = wellAmount == "" ? null : wellAmount }, null);
         };
         return s;
     }
@@ -1000,10 +998,10 @@ public sealed partial class ParamsPage : Page
         bool needsPct = mode.SelectedIndex is 1 or 3;
         // An empty percentage box becomes 0, which fails the range check when a percentage is
         // required.
-        int content_ = (int)(Forms.Val(pct) ?? 0);
+        int knownPct = (int)(Forms.Val(pct) ?? 0);
         // Only indexes 1 and 3 enforce 1–99, e.g. 0 or 100 is rejected there; the other modes skip
         // this check.
-        if (needsPct && (content_ < 1 || content_ > 99))
+        if (needsPct && (knownPct < 1 || knownPct > 99))
         { s.Show(InfoBarSeverity.Warning, "Değer hatalı", "Referans doluluk %1–%99 arasında olmalıdır."); return; }
 
         // Maps the dialog index to the server mode: 0 empty, 1 point, 2 empty_4ma, 3 point2, 4
@@ -1012,7 +1010,7 @@ public sealed partial class ParamsPage : Page
         // knownPct is sent in every mode, carrying the box's value (60 unless changed) even for
         // modes that ignore it.
         await Post(s, new { id = Id, action = "kalibrasyon", target, depotIndex = depotIndex,
-            mode = tip, knownPct = content_ }, null);
+            mode = tip, knownPct }, null);
     }
 
     // "İstasyon konumu": code/name shown read-only, plus the

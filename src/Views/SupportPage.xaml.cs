@@ -84,7 +84,7 @@ public sealed partial class SupportPage : Page
 
         // Meta failure ends setup: no filters, KPIs or list are built, because they all depend on
         // meta's maps.
-        try { meta = await App.Hub.Api.GetAsync("api/mobile/support.php?action=meta"); }
+        try { meta = await App.Hub.Api.GetAsync(Endpoint + "?action=meta"); }
         catch (Exception exc) { ListHost.Children.Add(Forms.SectionCard("\uE7BA", "Destek bilgisi alınamadı", exc.Message).Card); return; }
 
         BuildFilters();
@@ -154,7 +154,7 @@ public sealed partial class SupportPage : Page
         // The status key is escaped so any key from meta stays a single query value. A reply for a
         // filter the user has since left is dropped.
         var st = status;
-        try { var d = await App.Hub.Api.GetAsync("api/mobile/support.php?action=list&status=" + Uri.EscapeDataString(st)); if (st != status) return; listData = d; }
+        try { var d = await App.Hub.Api.GetAsync(Endpoint + "?action=list&status=" + Uri.EscapeDataString(st)); if (st != status) return; listData = d; }
         catch (Exception ex)
         {
             if (st != status) return;
@@ -275,7 +275,7 @@ public sealed partial class SupportPage : Page
         // On failure the placeholder is replaced by an error card and openId keeps the new id, so
         // the list keeps highlighting the ticket that failed to open.
         // A reply that arrives after another ticket or the new-ticket form was opened is dropped.
-        try { data = await App.Hub.Api.GetAsync("api/mobile/support.php?action=get&id=" + id); if (openId != id) return; }
+        try { data = await App.Hub.Api.GetAsync(Endpoint + "?action=get&id=" + id); if (openId != id) return; }
         catch (Exception ex) { if (openId != id) return; DetailHost.Children.Clear(); DetailHost.Children.Add(Forms.SectionCard("\uE7BA", "Talep açılamadı", ex.Message).Card); return; }
 
         DetailHost.Children.Clear();
@@ -412,12 +412,12 @@ public sealed partial class SupportPage : Page
             // canManage, so a non-manager never sends a staff reply.
             var asStaff = new CheckBox { Content = "Yetkili yanıtı olarak gönder", IsChecked = true, Visibility = canManage ? Visibility.Visible : Visibility.Collapsed };
             var send = Ui.ActionButton("Yanıt gönder", "\uE724", accent: true);
-            var status2 = new InfoBar { IsOpen = false, IsClosable = true };
+            var replyStatus = new InfoBar { IsOpen = false, IsClosable = true };
             send.Click += async (_, _) =>
             {
                 // Needs at least 2 trimmed characters or an attachment; "ok" passes on its own,
                 // while "a" with no file shows the warning.
-                if (msg.Text.Trim().Length < 2 && att.Count == 0) { status2.Severity = InfoBarSeverity.Warning; status2.Title = "Boş yanıt"; status2.Message = "Bir mesaj yazın veya dosya ekleyin."; status2.IsOpen = true; return; }
+                if (msg.Text.Trim().Length < 2 && att.Count == 0) { replyStatus.Severity = InfoBarSeverity.Warning; replyStatus.Title = "Boş yanıt"; replyStatus.Message = "Bir mesaj yazın veya dosya ekleyin."; replyStatus.IsOpen = true; return; }
                 send.IsEnabled = false;
                 try
                 {
@@ -428,14 +428,14 @@ public sealed partial class SupportPage : Page
                     // the list shows the updated ticket.
                     await LoadListAsync(); await OpenTicketAsync(id, "Yanıt gönderildi.");
                 }
-                catch (Exception ex) { status2.Severity = InfoBarSeverity.Error; status2.Title = "Gönderilemedi"; status2.Message = ex.Message; status2.IsOpen = true; send.IsEnabled = true; }
+                catch (Exception ex) { replyStatus.Severity = InfoBarSeverity.Error; replyStatus.Title = "Gönderilemedi"; replyStatus.Message = ex.Message; replyStatus.IsOpen = true; send.IsEnabled = true; }
             };
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
             actions.Children.Add(send); actions.Children.Add(pickBtn); actions.Children.Add(asStaff);
             attText.VerticalAlignment = VerticalAlignment.Center;
             actions.Children.Add(attText);
             thread.Children.Add(msg);
-            thread.Children.Add(status2);
+            thread.Children.Add(replyStatus);
             thread.Children.Add(actions);
         }
         else thread.Children.Add(Forms.Badge("Talep kapalı — yanıt yazılamaz", "neutral"));
@@ -481,7 +481,7 @@ public sealed partial class SupportPage : Page
         // any failure, including a type with no handler, ends up in the flash bar.
         try
         {
-            var bytes = await App.Hub.Api.GetBytesAsync("api/mobile/support.php?action=file&id=" + fileId);
+            var bytes = await App.Hub.Api.GetBytesAsync(Endpoint + "?action=file&id=" + fileId);
             var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ObdavelScada", "destek");
             System.IO.Directory.CreateDirectory(dir);
             // Each character not allowed in file names is replaced with '_', so a server-supplied
@@ -607,7 +607,7 @@ public sealed partial class SupportPage : Page
             {
                 // The empty option and any unparseable tag give a null deviceId, so the ticket is
                 // sent with no station.
-                int? deviceId = int.TryParse(Forms.SelValue(dev), out var did) ? did : (int?)null;
+                int? deviceId = int.TryParse(Forms.SelValue(dev), out var did) ? did : null;
                 var res = await App.Hub.Api.PostAsync(Endpoint, new
                 {
                     action = "create", subject = subject.Text.Trim(), body = bodyT.Text.Trim(), category = Forms.SelValue(cat), priority = Forms.SelValue(pri),
