@@ -138,7 +138,7 @@ namespace Obdavel.Scada.Views
                 flash.IsOpen = false;
                 Render();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // On failure, snap and the rendered controls stay untouched. The message tells the
                 // operator that the last values remain on screen.
@@ -349,8 +349,8 @@ namespace Obdavel.Scada.Views
             var bar = new Rectangle { Width = w, Height = 10, RadiusX = 5, RadiusY = 5, Fill = Ui.B("#FEE2E2") };
             Canvas.SetTop(bar, 14);
             canvas.Children.Add(bar);
-            var band = new Rectangle { Width = X(253) - X(207), Height = 10, Fill = Ui.B("#BBF7D0") };
-            Canvas.SetLeft(band, X(207));
+            var band = new Rectangle { Width = X(EnergyAnalysis.VHigh) - X(EnergyAnalysis.VLow), Height = 10, Fill = Ui.B("#BBF7D0") };
+            Canvas.SetLeft(band, X(EnergyAnalysis.VLow));
             Canvas.SetTop(band, 14);
             canvas.Children.Add(band);
             // The recorded min–max strip is drawn only when both extremes exist. Its width is at
@@ -373,7 +373,7 @@ namespace Obdavel.Scada.Views
                 Canvas.SetTop(dot, 12);
                 canvas.Children.Add(dot);
             }
-            foreach (var mark in new[] { (207.0, "207"), (230.0, "230"), (253.0, "253") })
+            foreach (var mark in new[] { (EnergyAnalysis.VLow, "207"), (230.0, "230"), (EnergyAnalysis.VHigh, "253") })
             {
                 var t = Ui.Text(mark.Item2, 10.5, null, "#5A6B7D");
                 t.Width = 30;
@@ -448,24 +448,24 @@ namespace Obdavel.Scada.Views
             var dim = !online;
             var pri = dim ? "#94A3B8" : "#0C1929";
 
-            var voltCity = new StackPanel { Spacing = 6 };
-            voltCity.Children.Add(BigValue(N(m.VPhase), "V", pri));
+            var voltBody = new StackPanel { Spacing = 6 };
+            voltBody.Children.Add(BigValue(N(m.VPhase), "V", pri));
             // Line voltage is shown with no decimals and frequency with two.
-            voltCity.Children.Add(Ui.Text("Fazlar arası (hat) " + N(m.VLine, 0) + " V · " + N(m.HzAvg, 2) + " Hz", 12.5, FontWeights.SemiBold, "#5A6B7D"));
-            voltCity.Children.Add(VoltageBar(m));
-            var voltCard = GaugeCard("\uE945", "#059669", "Şebeke gerilimi", voltCity, "Yeşil bölge (207–253 V) normaldir. Noktalar L1 · L2 · L3 fazlarıdır; gri çizgi kaydedilen en düşük–en yüksek aralık.");
+            voltBody.Children.Add(Ui.Text("Fazlar arası (hat) " + N(m.VLine, 0) + " V · " + N(m.HzAvg, 2) + " Hz", 12.5, FontWeights.SemiBold, "#5A6B7D"));
+            voltBody.Children.Add(VoltageBar(m));
+            var voltCard = GaugeCard("\uE945", "#059669", "Şebeke gerilimi", voltBody, "Yeşil bölge (207–253 V) normaldir. Noktalar L1 · L2 · L3 fazlarıdır; gri çizgi kaydedilen en düşük–en yüksek aralık.");
 
-            var ampCity = new StackPanel { Spacing = 8 };
-            ampCity.Children.Add(BigValue(N(m.IAvg), "A", pri));
-            ampCity.Children.Add(CurrentBars(m));
-            var ampCard = GaugeCard("\uE9E9", "#2563EB", "Motor akımı (ortalama)", ampCity, m.Running ? "Pompa motorunun çektiği akım. Üç çubuğun birbirine yakın olması iyidir." : "Pompa çalışmıyor; motor akım çekmiyor.");
+            var ampBody = new StackPanel { Spacing = 8 };
+            ampBody.Children.Add(BigValue(N(m.IAvg), "A", pri));
+            ampBody.Children.Add(CurrentBars(m));
+            var ampCard = GaugeCard("\uE9E9", "#2563EB", "Motor akımı (ortalama)", ampBody, m.Running ? "Pompa motorunun çektiği akım. Üç çubuğun birbirine yakın olması iyidir." : "Pompa çalışmıyor; motor akım çekmiyor.");
 
-            var kwCity = new StackPanel { Spacing = 6 };
-            kwCity.Children.Add(BigValue(N(m.Kw, 0), "kW", pri));
+            var kwBody = new StackPanel { Spacing = 6 };
+            kwBody.Children.Add(BigValue(N(m.Kw, 0), "kW", pri));
             // Index 3 of the S and Q arrays is read as the total, as in the table's last column.
-            kwCity.Children.Add(Ui.Text($"Şebekeden çekilen {N(m.S[3], 0)} kVA · reaktif {N(m.Q[3], 0)} kvar", 12.5, FontWeights.SemiBold, "#5A6B7D"));
-            kwCity.Children.Add(Ui.Text("Toplam tüketim " + N(m.Kwh, 0) + " kWh", 14, FontWeights.Bold, "#0E7490"));
-            var kwCard = GaugeCard("\uE7E8", "#D97706", "Anlık güç", kwCity, "Pompanın şu an harcadığı elektrik gücü (kW). Tüketim, sayaçtaki toplam enerjidir.");
+            kwBody.Children.Add(Ui.Text($"Şebekeden çekilen {N(m.S[3], 0)} kVA · reaktif {N(m.Q[3], 0)} kvar", 12.5, FontWeights.SemiBold, "#5A6B7D"));
+            kwBody.Children.Add(Ui.Text("Toplam tüketim " + N(m.Kwh, 0) + " kWh", 14, FontWeights.Bold, "#0E7490"));
+            var kwCard = GaugeCard("\uE7E8", "#D97706", "Anlık güç", kwBody, "Pompanın şu an harcadığı elektrik gücü (kW). Tüketim, sayaçtaki toplam enerjidir.");
 
             var pfToplam = m.PfTot;
             // Take(3) limits the sign check to the per-phase entries and leaves out the total at
@@ -568,9 +568,9 @@ namespace Obdavel.Scada.Views
             var renk = new[] { "#8B5A2B", "#1F2937", "#6B7280", "#0E7490" };
             var etiketler = new[] { "L1", "L2", "L3", "Toplam / ort." };
             // Başlık satırı
-            var baslak = new Border { Background = Ui.B("#F1F6FA"), CornerRadius = new CornerRadius(10) };
-            Grid.SetColumnSpan(baslak, 5);
-            grid.Children.Add(baslak);
+            var baslikZemin = new Border { Background = Ui.B("#F1F6FA"), CornerRadius = new CornerRadius(10) };
+            Grid.SetColumnSpan(baslikZemin, 5);
+            grid.Children.Add(baslikZemin);
             var solBaslik = Ui.Text("ÖLÇÜM", 11, FontWeights.Bold, "#5A6B7D", 60);
             solBaslik.Margin = new Thickness(12, 9, 0, 9);
             grid.Children.Add(solBaslik);

@@ -193,13 +193,13 @@ public sealed partial class EventsPage : Page
         stack.Children.Add(kindList);
 
         stack.Children.Add(SideHead("ZAMAN"));
-        var range2 = new Grid { ColumnSpacing = 4, Padding = new Thickness(4) };
+        var rangeGrid = new Grid { ColumnSpacing = 4, Padding = new Thickness(4) };
         var col = 0;
         // Each key must match what InRange checks; any key other than "all" and "24s" is treated
         // as seven days.
         foreach (var (key, label) in new (string Key, string Label)[] { ("24s", "24 saat"), ("7g", "7 gün"), ("all", "Tümü") })
         {
-            range2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            rangeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             var b = new Button
             {
                 Content = label,
@@ -214,10 +214,10 @@ public sealed partial class EventsPage : Page
             // is applied in Render, not here.
             b.Click += (_, _) => { range = key; Render(); };
             Grid.SetColumn(b, col++);
-            range2.Children.Add(b);
+            rangeGrid.Children.Add(b);
             rangeBtns[key] = b;
         }
-        stack.Children.Add(new Border { Child = range2, CornerRadius = new CornerRadius(12), Background = Ui.B("#EAF0F5") });
+        stack.Children.Add(new Border { Child = rangeGrid, CornerRadius = new CornerRadius(12), Background = Ui.B("#EAF0F5") });
 
         stack.Children.Add(SideHead("İSTASYON"));
         stack.Children.Add(stationList);
@@ -406,11 +406,11 @@ public sealed partial class EventsPage : Page
             var name = g.Key;
             // A name that contains "depo" and does not start with "Kuyu" gets the tank image; any
             // other name gets the pump image. Row applies the same rule.
-            var png = !name.StartsWith("Kuyu", StringComparison.OrdinalIgnoreCase)
+            var isDepo = !name.StartsWith("Kuyu", StringComparison.OrdinalIgnoreCase)
                       && name.Contains("depo", StringComparison.OrdinalIgnoreCase);
             // The "st:" prefix keeps a station whose name equals a kind key from getting the
             // colored badge SideRow gives those keys.
-            stationList.Children.Add(SideRow("st:" + name, name, byKind.Count(e => e.Station == name), png ? "tank.png" : "pompa.png", "#0891B2", station == name, () => station = name));
+            stationList.Children.Add(SideRow("st:" + name, name, byKind.Count(e => e.Station == name), isDepo ? "tank.png" : "pompa.png", "#0891B2", station == name, () => station = name));
         }
 
         // The final rows apply all four filters; the count text is left blank when nothing
@@ -684,9 +684,9 @@ public sealed partial class EventsPage : Page
         // Station and status are each added only when non-empty.
         if (e.Station != "")
         {
-            var png = !e.Station.StartsWith("Kuyu", StringComparison.OrdinalIgnoreCase)
+            var isDepo = !e.Station.StartsWith("Kuyu", StringComparison.OrdinalIgnoreCase)
                       && e.Station.Contains("depo", StringComparison.OrdinalIgnoreCase);
-            where.Children.Add(new Image { Source = Ui.Img(png ? "tank.png" : "pompa.png"), Width = 22, Height = 22 });
+            where.Children.Add(new Image { Source = Ui.Img(isDepo ? "tank.png" : "pompa.png"), Width = 22, Height = 22 });
             where.Children.Add(Ui.Text(e.Station, 13, FontWeights.Bold, "#0C1929"));
         }
         if (e.Status != "")
