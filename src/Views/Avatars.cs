@@ -90,8 +90,8 @@ public static class Avatars
 
     /// <summary>
     /// Stores tasks rather than bitmaps, so callers asking for the same key share one download. A
-    /// new ver value creates a new key and so a new fetch. No shown code removes entries, so a null
-    /// result also stays cached for its key.
+    /// new ver value creates a new key and so a new fetch. Nothing removes entries, so a null result
+    /// also stays cached for its key.
     /// </summary>
     static readonly Dictionary<string, Task<BitmapImage?>> cache = [];
 

@@ -19,8 +19,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Windows.UI.Text;
-using IOPath = System.IO.Path;
-using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Obdavel.Scada.Views;
 
@@ -276,7 +274,7 @@ public sealed partial class SettingsPage : Page
     {
         // Only two states are possible here: demo or live.
         var active = App.Hub.IsDemoMode ? "demo" : "canli";
-        foreach (var (key, card) in modeCards.Select(p => (p.Key, p.Value)))
+        foreach (var (key, card) in modeCards)
         {
             var on = key == active;
             card.Background = Ui.B(on ? "#ECFEFF" : "#FFFFFF");

@@ -63,13 +63,13 @@ public sealed partial class SplashWindow : Window
         Title = "Rennevo SCADA";
         var hwnd = WindowNative.GetWindowHandle(this);
         // Pencere boyutu, araç çubuğu ile aynı piksel oranı olsun (DPI -> mantık px).
-        double dpi = Math.Max(1, GetDpiForWindow(hwnd) / 96.0);
+        double scale = Math.Max(1, GetDpiForWindow(hwnd) / 96.0);
         var p = OverlappedPresenter.Create();
         p.IsResizable = false; p.IsMaximizable = false; p.IsMinimizable = false;
         p.SetBorderAndTitleBar(false, false);
         AppWindow.SetPresenter(p);
         // Example: at 144 DPI the scale is 1.5, so the window becomes 1410×840 physical pixels.
-        int pw = (int)(Wd * dpi), ph = (int)(Hd * dpi);
+        int pw = (int)(Wd * scale), ph = (int)(Hd * scale);
         AppWindow.Resize(new Windows.Graphics.SizeInt32(pw, ph));
         var area = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Primary).WorkArea;
         AppWindow.Move(new Windows.Graphics.PointInt32(area.X + (area.Width - pw) / 2, area.Y + (area.Height - ph) / 2));
@@ -186,12 +186,12 @@ public sealed partial class SplashWindow : Window
         double yAxis = 157.76;
         gy1 = 78.8; gy2 = 206;             // su altı çizgileri
         const double pW = 98.13333333333334, pH = 90.66666666666667;
-        rt(10 + pW / 2, yAxis + pH * 0.45, pW * 0.5, 7);                 // pompa gölgesi
-        rt(270, 256, 91.2, 12);                                          // tank gölgesi
-        const double tkX = 180.4;
+        AddShadow(10 + pW / 2, yAxis + pH * 0.45, pW * 0.5, 7);          // pompa gölgesi
+        AddShadow(270, 256, 91.2, 12);                                   // tank gölgesi
+        const double pipeEndX = 180.4;
         // The pipe runs from 6 units inside the pump's right edge to the tank: 180.4 − (10 + 98.13
         // − 6) ≈ 78.27 wide, centred on yAxis because its top is yAxis − 8 and its height is 16.
-        rs(new Image { Source = Ui.Img("boru.png"), Width = tkX - (10 + pW - 6), Height = 16, Stretch = Stretch.Fill }, 10 + pW - 6, yAxis - 8);
+        Place(new Image { Source = Ui.Img("boru.png"), Width = pipeEndX - (10 + pW - 6), Height = 16, Stretch = Stretch.Fill }, 10 + pW - 6, yAxis - 8);
         // akış: palette cyan üzerine — beyaz kesik-çizgi ileri kayar
         var flowPath = new Microsoft.UI.Xaml.Shapes.Path
         {
@@ -204,7 +204,7 @@ public sealed partial class SplashWindow : Window
                         StartPoint = new Windows.Foundation.Point(10 + pW - 4, yAxis),
                         Segments = new Microsoft.UI.Xaml.Media.PathSegmentCollection
                         {
-                            new Microsoft.UI.Xaml.Media.LineSegment { Point = new Windows.Foundation.Point(tkX, yAxis) }
+                            new Microsoft.UI.Xaml.Media.LineSegment { Point = new Windows.Foundation.Point(pipeEndX, yAxis) }
                         }
                     }
                 }
@@ -229,18 +229,18 @@ public sealed partial class SplashWindow : Window
         flowSb.Children.Add(dash);
         flowSb.Begin();
         // The pump is added after the flow path so that it draws over the start of the path.
-        rs(new Image { Source = Ui.Img("pompa.png"), Width = pW, Height = pH, Stretch = Stretch.Fill }, 10, yAxis - 0.571 * pH);
+        Place(new Image { Source = Ui.Img("pompa.png"), Width = pW, Height = pH, Stretch = Stretch.Fill }, 10, yAxis - 0.571 * pH);
         const double tankX = 210, tankWi = 120;
         var bg = new Rectangle { Width = tankWi, Height = gy2 - gy1, Fill = Ui.B("#9DB7CC") };   // açık mavi boş kısım
-        rs(bg, tankX, gy1);
+        Place(bg, tankX, gy1);
         water = new Rectangle { Width = tankWi, Height = 0, Fill = Ui.Gradient(0, 0, 1, 0, (0.0, "#0B4F8A"), (0.22, "#1D8FE0"), (0.5, "#3FB8FF"), (0.78, "#1D8FE0"), (1.0, "#0B4F8A")) };
         // Water starts at zero height at the bottom line gy2; SetWater grows it upward.
-        rs(water, tankX, gy2);
+        Place(water, tankX, gy2);
         // su yüzeyi ince parlak çizgi
         waterHi = new Rectangle { Width = tankWi, Height = 3, Fill = Ui.B("#BDF3FF", 0.8) };
-        rs(waterHi, tankX, gy2);
+        Place(waterHi, tankX, gy2);
         // hafif tank — su/glow arkada, tank.png üstte
-        rs(new Image { Source = Ui.Img("tank.png"), Width = 240, Height = 240, Stretch = Stretch.Fill }, 150, 20);
+        Place(new Image { Source = Ui.Img("tank.png"), Width = 240, Height = 240, Stretch = Stretch.Fill }, 150, 20);
     }
 
     void SetWater(double pct)
@@ -314,19 +314,19 @@ public sealed partial class SplashWindow : Window
     /// Places an element at an absolute canvas position; the order of additions sets the drawing
     /// order.
     /// </summary>
-    void rs(UIElement e, double x, double y) { Canvas.SetLeft(e, x); Canvas.SetTop(e, y); Scene.Children.Add(e); }
+    void Place(UIElement e, double x, double y) { Canvas.SetLeft(e, x); Canvas.SetTop(e, y); Scene.Children.Add(e); }
 
     /// <summary>
     /// Draws a soft shadow centred at (cx, cy) with radii rx and ry, fading from semi-transparent
     /// black at the centre to fully transparent at the edge.
     /// </summary>
-    Ellipse rt(double cx, double cy, double rx, double ry)
+    Ellipse AddShadow(double cx, double cy, double rx, double ry)
     {
         var rad = new RadialGradientBrush();
         rad.GradientStops.Add(new GradientStop { Offset = 0, Color = Ui.C("#73000000") });
         rad.GradientStops.Add(new GradientStop { Offset = 1, Color = Ui.C("#00000000") });
         var e = new Ellipse { Width = rx * 2, Height = ry * 2, Fill = rad };
-        rs(e, cx - rx, cy - ry);
+        Place(e, cx - rx, cy - ry);
         return e;
     }
 }
