@@ -293,9 +293,9 @@ public sealed class DataHub
     {
         if (r.DemoSlot || r.DeviceId == null)
         {
-            var r2 = Demo.Command(r, target, action);
+            var msg = Demo.Command(r, target, action);
             if (Sistem != null && Sistem.Demo) { Demo.Apply(Sistem, DateTime.Now); SistemChanged?.Invoke(); }
-            return r2;
+            return msg;
         }
         var res = await api.ControlAsync(r.DeviceId.Value, target, action, depotIndex, r.Slot);
         Log.Write($"Komut: cihaz {r.DeviceId} {target}/{action} → {res}");
