@@ -579,7 +579,7 @@ namespace Obdavel.Scada.Views
         // The tank is drawn after the pipe and the flow, so its image covers the start of the
         // pipe.
         u.Water = Tank(WellTankX, ty, WellTankS, waterBrush, out u.TankImg);
-        u.Lvl = T(WellTankX + WellTankS / 2, ty + 69.6, "", 20, FontWeights.Black, "#FFFFFF", 'm', 0, 110);
+        u.Lvl = T(WellTankX + WellTankS / 2, ty + 0.58 * WellTankS, "", 20, FontWeights.Black, "#FFFFFF", 'm', 0, 110);
         T((pp.X1 + pp.X2) / 2, pp.Y - 3, "POMPA", 11.5, FontWeights.ExtraBold, Tag, 'm', 100);
         T((fm.X1 + fm.X2) / 2, fm.Y - 3, "DEBİMETRE", 11.5, FontWeights.ExtraBold, Tag, 'm', 100);
         u.Fm = T((fm.X1 + fm.X2) / 2, cy + 33, "", 14, FontWeights.Bold, "#0E7490", 'm', 0, 140);
